@@ -1,0 +1,54 @@
+using System;
+using System.Security.Cryptography;
+
+namespace CraftFrom;
+
+// Fingerprint without retaining a placement copy: the transaction stores only
+// 32 bytes instead of every slot.
+internal readonly struct PayloadDigest : IEquatable<PayloadDigest>
+{
+    private readonly long a, b, c, d;
+    private PayloadDigest(long a, long b, long c, long d)
+    {
+        this.a = a; this.b = b; this.c = c; this.d = d;
+    }
+
+    /// <summary>
+    /// True for default(PayloadDigest), whose four parts are all zero.
+    /// </summary>
+    internal bool IsEmpty => (a | b | c | d) == 0;
+
+    internal static PayloadDigest Of(ZDO state)
+    {
+        // The game's serializer knows the storage format, version gates and
+        // every stack field. Do not reimplement that layout in a second place.
+        ZPackage values = new();
+        state.Serialize(values);
+        return Of(values.GetArray());
+    }
+
+    internal static PayloadDigest Of(byte[] values)
+    {
+        using SHA256 hash = SHA256.Create();
+        byte[] value = hash.ComputeHash(values);
+        // The 32-byte SHA-256 hash is split into four 8-byte parts in the platform's byte order.
+        // Write and Read must keep the order a, b, c, d.
+        return new(BitConverter.ToInt64(value, 0), BitConverter.ToInt64(value, 8),
+                   BitConverter.ToInt64(value, 16), BitConverter.ToInt64(value, 24));
+    }
+
+    internal void Write(ZPackage packet)
+    {
+        packet.Write(a); packet.Write(b); packet.Write(c); packet.Write(d);
+    }
+
+    internal static PayloadDigest Read(ZPackage packet)
+        => new(packet.ReadLong(), packet.ReadLong(), packet.ReadLong(), packet.ReadLong());
+
+    public bool Equals(PayloadDigest other)
+        => a == other.a && b == other.b && c == other.c && d == other.d;
+    public override bool Equals(object obj)
+        => obj is PayloadDigest value && Equals(value);
+    public override int GetHashCode()
+        => a.GetHashCode() ^ b.GetHashCode() ^ c.GetHashCode() ^ d.GetHashCode();
+}
