@@ -110,7 +110,7 @@ namespace CraftFrom
             var seen = new HashSet<ItemDrop.ItemData>();
             foreach (var read in MaterialSources.Read(player, chests, player.transform.position, true, PathOfValheiman.ChestsFor(piece)))
             {
-                var inventory = read.Inventory; var source = read.Container;
+                var inventory = read.Inventory; var source = read.Chest;
                 if (inventory == null) continue;
                 foreach (var item in inventory.GetAllItemsInGridOrder())
                 {
@@ -147,7 +147,7 @@ namespace CraftFrom
             // Available decide per piece whether chest stock counts.
             foreach (var read in MaterialSources.Read(player, chests, player.transform.position, true, true))
             {
-                var store = read.Inventory; var source = read.Container;
+                var store = read.Inventory; var source = read.Chest;
                 var world = MaterialSources.IsWorld(store, source);
                 if (store == null) continue;
                 foreach (var item in store.GetAllItems())

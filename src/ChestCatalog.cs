@@ -495,6 +495,14 @@ namespace CraftFrom
             return DistanceOrder;
         }
 
+        private static int CompareDistances(DistanceEntry a, DistanceEntry b)
+        {
+            int distance = a.SquaredDistance.CompareTo(b.SquaredDistance);
+            if (distance != 0) return distance;
+            int user = a.Id.UserID.CompareTo(b.Id.UserID);
+            return user == 0 ? a.Id.ID.CompareTo(b.Id.ID) : user;
+        }
+
         private static int CompareIds(Container a, Container b)
         {
             ZDOID left = Entries[a].Id;

@@ -193,7 +193,7 @@ static class CookingCollection
             // The captured ticket lets Complete ignore callbacks for a batch that was replaced or
             // cleared.
             ChestAuthority.Acquire(player, [], granted =>
-                Complete(ticket, granted), station, bulk: true);
+                Complete(ticket, granted), station, cookingCollection: true);
             // Complete may run inside Acquire. The click counts as handled if the batch is still
             // pending or already collected something.
             result = CookingCollection.current == ticket ||

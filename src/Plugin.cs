@@ -18,6 +18,7 @@ internal sealed class Plugin : BaseUnityPlugin
 {
     internal const string Id = "zenritor.CraftFrom";
     internal const string ModName = "CraftFrom";
+    internal const string CollectionPatchOwner = Id + ".Collection";
 
     private const string General = "1 - General";
     private const string Client = "2 - Client";
@@ -201,7 +202,7 @@ internal sealed class Plugin : BaseUnityPlugin
             Logger.LogError($"Could not install crafting patches. {failure}");
             return;
         }
-        collectionPatches = new Harmony("zenritor.CraftFrom.Collection");
+        collectionPatches = new Harmony(CollectionPatchOwner);
         try
         {
             collectionPatches.CreateClassProcessor(typeof(CookingSlotIdentity)).Patch();

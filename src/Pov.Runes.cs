@@ -9,6 +9,7 @@ using System.Runtime.CompilerServices;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 
 namespace CraftFrom;
 /// <summary>Runic anvil and vault payment without removing their PoV authority.</summary>

@@ -130,6 +130,8 @@ internal static class ProductionFacilities
 [HarmonyPatch]
 internal static class ProductionInput
 {
+    internal static bool FillAllRequested() => IsFillShortcutHeld(Plugin.FillAllKey.Value, Input.GetKey);
+
     internal static bool IsFillShortcutHeld(KeyboardShortcut shortcut, Func<KeyCode, bool> held)
     {
         // A main key of None never counts as held. An empty modifier list is satisfied trivially.

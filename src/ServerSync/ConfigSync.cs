@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 
@@ -66,6 +68,245 @@ internal sealed class CustomSyncedValue<T> : CustomSyncedValueBase
             Value = value;
         else
             LocalBaseValue = value;
+    }
+}
+
+/// <summary>
+/// Sends the synced values and the lock from a server to its clients over the routed RPC
+/// "&lt;name&gt; ConfigSync": to each peer as it connects, and to all peers when a value changes.
+/// A client applies them and keeps its own value in LocalBaseValue, so its file keeps it.
+/// </summary>
+[PublicAPI]
+internal sealed class ConfigSync
+{
+    /// <summary>
+    /// Static, so it outlives a session; the plug-in clears it when this process starts a server.
+    /// </summary>
+    private static bool lockExempt;
+    private static readonly List<ConfigSync> All = new();
+    private static Harmony patches;
+    private readonly List<OwnConfigEntryBase> entries = new();
+    private readonly List<CustomSyncedValueBase> values = new();
+    private ZRoutedRpc registered;
+    private bool forceLock;
+    /// <summary>The server's lock while its values are applied here; null otherwise.</summary>
+    private bool? serverLock;
+
+    public readonly string Name;
+    public string DisplayName;
+    public string CurrentVersion;
+    public bool InitialSyncDone { get; private set; }
+
+    public bool IsLocked
+    {
+        get => (serverLock ?? forceLock) && !lockExempt;
+        set
+        {
+            forceLock = value;
+            Broadcast();
+        }
+    }
+
+    private string Rpc => Name + " ConfigSync";
+
+    public ConfigSync(string name)
+    {
+        Name = name;
+        All.Add(this);
+        if (patches != null) return;
+        // Own Harmony instance, so the plug-in's [HarmonyPatch] groups never carry these.
+        patches = new Harmony("ServerSync." + name);
+        try
+        {
+            patches.Patch(AccessTools.DeclaredMethod(typeof(ZNet), nameof(ZNet.Awake)),
+                postfix: new HarmonyMethod(typeof(ConfigSync), nameof(SessionStarted)));
+            patches.Patch(AccessTools.DeclaredMethod(typeof(ZRoutedRpc), nameof(ZRoutedRpc.AddPeer)),
+                postfix: new HarmonyMethod(typeof(ConfigSync), nameof(PeerAdded)));
+            patches.Patch(AccessTools.DeclaredMethod(typeof(ConfigEntryBase), nameof(ConfigEntryBase.GetSerializedValue)),
+                prefix: new HarmonyMethod(typeof(ConfigSync), nameof(SerializeLocal)));
+        }
+        catch (Exception failure)
+        {
+            UnityEngine.Debug.LogError("ServerSync could not install its patches: " + failure.GetBaseException().Message);
+        }
+    }
+
+    public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
+    {
+        SyncedConfigEntry<T> entry = new(configEntry);
+        entries.Add(entry);
+        configEntry.SettingChanged += (_, _) => Broadcast();
+        return entry;
+    }
+
+    internal void AddCustomValue(CustomSyncedValueBase value)
+    {
+        values.Add(value);
+        values.Sort((a, b) => b.Priority.CompareTo(a.Priority));
+        value.ValueChanged += Broadcast;
+    }
+
+    /// <summary>
+    /// A new session first puts back the player's own values, then listens on the session's RPC.
+    /// </summary>
+    private static void SessionStarted()
+    {
+        foreach (ConfigSync sync in All)
+        {
+            sync.RestoreLocal();
+            sync.Register();
+        }
+    }
+
+    private static void PeerAdded(ZNetPeer peer)
+    {
+        foreach (ConfigSync sync in All)
+        {
+            sync.Register();
+            if (ZNet.instance && ZNet.instance.IsServer()) sync.Send(peer.m_uid);
+        }
+    }
+
+    /// <summary>
+    /// While the lock holds and a server's value is in use, the file gets the player's own value.
+    /// </summary>
+    private static bool SerializeLocal(ConfigEntryBase __instance, ref string __result)
+    {
+        foreach (ConfigSync sync in All)
+            foreach (OwnConfigEntryBase entry in sync.entries)
+                if (ReferenceEquals(entry.BaseConfig, __instance) && entry.LocalBaseValue != null && sync.IsLocked)
+                {
+                    __result = TomlTypeConverter.ConvertToString(entry.LocalBaseValue, __instance.SettingType);
+                    return false;
+                }
+        return true;
+    }
+
+    private void Register()
+    {
+        ZRoutedRpc rpc = ZRoutedRpc.instance;
+        if (rpc == null || ReferenceEquals(rpc, registered)) return;
+        registered = rpc;
+        rpc.Register<ZPackage>(Rpc, Receive);
+    }
+
+    private void Broadcast()
+    {
+        if (!ZNet.instance || !ZNet.instance.IsServer() || ZRoutedRpc.instance == null) return;
+        foreach (ZNetPeer peer in ZNet.instance.GetPeers()) Send(peer.m_uid);
+    }
+
+    /// <summary>
+    /// The package holds the lock, then each synced entry as "section", "key", value text, then
+    /// each custom value as its identifier and value text.
+    /// </summary>
+    private void Send(long target)
+    {
+        if (ZRoutedRpc.instance == null) return;
+        ZPackage package = new();
+        package.Write(IsLocked);
+        List<OwnConfigEntryBase> synced = entries.FindAll(entry => entry.SynchronizedConfig);
+        package.Write(synced.Count);
+        foreach (OwnConfigEntryBase entry in synced)
+        {
+            ConfigEntryBase config = entry.BaseConfig;
+            package.Write(config.Definition.Section);
+            package.Write(config.Definition.Key);
+            package.Write(TomlTypeConverter.ConvertToString(config.BoxedValue, config.SettingType));
+        }
+        package.Write(values.Count);
+        foreach (CustomSyncedValueBase value in values)
+        {
+            package.Write(value.Identifier);
+            package.Write(TomlTypeConverter.ConvertToString(value.BoxedValue, value.Type));
+        }
+        ZRoutedRpc.instance.InvokeRoutedRPC(target, Rpc, package);
+    }
+
+    private void Receive(long sender, ZPackage package)
+    {
+        // Only a client takes values, and only from its server.
+        if (!ZNet.instance || ZNet.instance.IsServer() || ZNet.instance.GetServerPeer()?.m_uid != sender) return;
+        serverLock = package.ReadBool();
+        for (int count = package.ReadInt(); count > 0; count--)
+        {
+            string section = package.ReadString(), key = package.ReadString(), text = package.ReadString();
+            OwnConfigEntryBase entry = entries.Find(e => e.BaseConfig.Definition.Section == section &&
+                                                        e.BaseConfig.Definition.Key == key);
+            if (entry is not { SynchronizedConfig: true }) continue;
+            ConfigEntryBase config = entry.BaseConfig;
+            // The player's own value is kept aside once, before the first server value lands.
+            entry.LocalBaseValue ??= config.BoxedValue;
+            config.BoxedValue = TomlTypeConverter.ConvertToValue(text, config.SettingType);
+        }
+        for (int count = package.ReadInt(); count > 0; count--)
+        {
+            string identifier = package.ReadString(), text = package.ReadString();
+            CustomSyncedValueBase value = values.Find(v => v.Identifier == identifier);
+            if (value == null) continue;
+            value.LocalBaseValue ??= value.BoxedValue;
+            value.Owner = false;
+            value.BoxedValue = TomlTypeConverter.ConvertToValue(text, value.Type);
+        }
+        InitialSyncDone = true;
+    }
+
+    private void RestoreLocal()
+    {
+        serverLock = null;
+        InitialSyncDone = false;
+        foreach (OwnConfigEntryBase entry in entries)
+        {
+            if (entry.LocalBaseValue == null) continue;
+            object local = entry.LocalBaseValue;
+            entry.LocalBaseValue = null;
+            entry.BaseConfig.BoxedValue = local;
+        }
+        foreach (CustomSyncedValueBase value in values)
+        {
+            value.Owner = true;
+            if (value.LocalBaseValue == null) continue;
+            object local = value.LocalBaseValue;
+            value.LocalBaseValue = null;
+            value.BoxedValue = local;
+        }
+    }
+}
+
+/// <summary>
+/// A value synced beside the config entries. The server's value wins on clients; localIsOwner
+/// tells whether this side's value is the one in use.
+/// </summary>
+[PublicAPI]
+internal abstract class CustomSyncedValueBase
+{
+    public object LocalBaseValue;
+    internal readonly string Identifier;
+    internal readonly Type Type;
+    internal readonly int Priority;
+    protected bool localIsOwner = true;
+    private object boxedValue;
+
+    internal event Action ValueChanged;
+
+    public object BoxedValue
+    {
+        get => boxedValue;
+        set
+        {
+            boxedValue = value;
+            ValueChanged?.Invoke();
+        }
+    }
+
+    internal bool Owner { set => localIsOwner = value; }
+
+    protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
+    {
+        Identifier = identifier;
+        Type = type;
+        Priority = priority;
+        configSync.AddCustomValue(this);
     }
 }
 
