@@ -65,6 +65,7 @@ public sealed partial class Host
         StubRuntime.Reset();
         Paths.SetRoot(root);
         BepInEx.Logging.Logger.LogEvent += Log;
+        Debug.Sink = text => Print("[Unity] " + text);
         var assemblies = new List<Assembly> { Assembly.Load("CraftFrom") };
         assemblies.AddRange(mods.Select(mod => Assembly.Load(mod)));
         foreach (PluginInfo info in Chainloader.Load(assemblies))

@@ -6,20 +6,13 @@ public partial struct Vector2
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new(0f, 0f);
-    public static Vector2 one => new(1f, 1f);
-    public static Vector2 up => new(0f, 1f);
     public static Vector2 down => new(0f, -1f);
-    public static Vector2 left => new(-1f, 0f);
-    public static Vector2 right => new(1f, 0f);
     public float sqrMagnitude => x * x + y * y;
-    public float magnitude => MathF.Sqrt(sqrMagnitude);
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
     public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
@@ -62,21 +55,13 @@ public partial struct Vector3
     public Vector3(float x, float y) : this(x, y, 0f) { }
     public static Vector3 zero => new(0f, 0f, 0f);
     public static Vector3 one => new(1f, 1f, 1f);
-    public static Vector3 up => new(0f, 1f, 0f);
-    public static Vector3 down => new(0f, -1f, 0f);
     public static Vector3 forward => new(0f, 0f, 1f);
-    public static Vector3 back => new(0f, 0f, -1f);
-    public static Vector3 left => new(-1f, 0f, 0f);
-    public static Vector3 right => new(1f, 0f, 0f);
     public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
     public Vector3 normalized { get { float m = magnitude; return m > 1E-05f ? this / m : zero; } }
-    public void Normalize() => this = normalized;
     public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-    public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3 Cross(Vector3 a, Vector3 b) => new(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -96,7 +81,7 @@ public partial struct Quaternion
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Quaternion identity => new(0f, 0f, 0f, 1f);
 
-    public static Quaternion AngleAxis(float angle, Vector3 axis)
+    private static Quaternion AngleAxis(float angle, Vector3 axis)
     {
         float half = angle * Mathf.Deg2Rad * 0.5f, s = MathF.Sin(half);
         Vector3 n = axis.normalized;
@@ -104,7 +89,7 @@ public partial struct Quaternion
     }
     // Unity's order: z, then x, then y.
     public static Quaternion Euler(float x, float y, float z) =>
-        AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
+        AngleAxis(y, new Vector3(0f, 1f, 0f)) * AngleAxis(x, new Vector3(1f, 0f, 0f)) * AngleAxis(z, Vector3.forward);
     public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
@@ -136,21 +121,16 @@ public partial struct Rect
 {
     public float x, y, width, height;
     public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-    public Vector2 size => new(width, height);
     public Vector2 center => new(x + width / 2f, y + height / 2f);
     public float xMin => x;
     public float yMin => y;
-    public float xMax => x + width;
-    public float yMax => y + height;
 }
 
 public partial struct Bounds
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-    public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
     public Vector3 min => center - extents;
-    public Vector3 max => center + extents;
 }
 
 public partial struct Color
@@ -158,20 +138,8 @@ public partial struct Color
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
     public static Color white => new(1f, 1f, 1f);
-    public static Color black => new(0f, 0f, 0f);
     public static Color red => new(1f, 0f, 0f);
-    public static Color green => new(0f, 1f, 0f);
-    public static Color blue => new(0f, 0f, 1f);
-    public static Color yellow => new(1f, 0.92156863f, 0.015686275f);
     public static Color gray => new(0.5f, 0.5f, 0.5f);
-    public static Color grey => gray;
-    public static Color clear => new(0f, 0f, 0f, 0f);
-    public static Color Lerp(Color a, Color b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-    }
-    public static Color operator *(Color c, float d) => new(c.r * d, c.g * d, c.b * d, c.a * d);
     public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
     public static bool operator !=(Color x, Color y) => !(x == y);
     public override bool Equals(object o) => o is Color c && this == c;
@@ -191,13 +159,8 @@ public partial struct Color32
 
 public static partial class Mathf
 {
-    public const float PI = MathF.PI;
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
-    public const float Epsilon = float.Epsilon;
-    public const float Infinity = float.PositiveInfinity;
-    public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
@@ -205,28 +168,10 @@ public static partial class Mathf
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
-    public static float Floor(float f) => MathF.Floor(f);
     public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-    public static float Round(float f) => MathF.Round(f);
-    public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
-    public static float Pow(float f, float p) => MathF.Pow(f, p);
     public static float Sin(float f) => MathF.Sin(f);
-    public static float Cos(float f) => MathF.Cos(f);
-    public static float Sign(float f) => f >= 0f ? 1f : -1f;
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-    public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-    public static bool Approximately(float a, float b) =>
-        Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
 }
 
-public static partial class Random
-{
-    private static System.Random rng = new();
-    public static void InitState(int seed) => rng = new System.Random(seed);
-    public static float value => (float)rng.NextDouble();
-    public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
-    public static int Range(int min, int max) => max > min ? rng.Next(min, max) : min;
-}
+// Only the type is named by CraftFrom (an unused alias).
+public static partial class Random { }

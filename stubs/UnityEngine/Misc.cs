@@ -6,17 +6,15 @@ public static partial class Time
     public static float time { get; private set; }
     public static float deltaTime { get; private set; }
     public static float unscaledTime { get; private set; }
-    public static float unscaledDeltaTime { get; private set; }
     public static float realtimeSinceStartup { get; private set; }
     public static float fixedTime { get; private set; }
-    public static float fixedDeltaTime { get; set; } = 0.02f;
     public static int frameCount { get; private set; }
 
     internal static void Advance(float dt, bool reset = false)
     {
         if (reset) { time = unscaledTime = realtimeSinceStartup = fixedTime = 0f; frameCount = 0; dt = 0f; }
         else frameCount++;
-        deltaTime = unscaledDeltaTime = dt;
+        deltaTime = dt;
         time += dt; unscaledTime += dt; realtimeSinceStartup += dt; fixedTime += dt;
     }
 }

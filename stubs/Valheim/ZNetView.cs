@@ -15,10 +15,11 @@ public partial class ZNetView : MonoBehaviour
     public static ZDO m_initZDO;
 
     private ZDO m_zdo;
-    private readonly Dictionary<int, ZRpc.Method> m_functions = new();
+    private Dictionary<int, ZRpc.Method> m_functions = new();
 
     private void Awake()
     {
+        m_functions = new(); // a clone must not share its prefab's RPC table
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         if (m_initZDO != null)
         {
