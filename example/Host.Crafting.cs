@@ -69,7 +69,7 @@ public sealed partial class Host
     }
 
     [Command("inv")]
-    private void Inv(string[] args) => Print("inventory: " + Contents(Player.GetInventory()));
+    private void Inv(string[] args) => Print("inventory: " + Contents(Player.GetInventory()) + CarriedContents());
 
     [Command("look")]
     private void Look(string[] args)
@@ -88,6 +88,7 @@ public sealed partial class Host
     private void Open(string[] args)
     {
         Find(args[0]).GetComponent<CraftingStation>().Interact(Player, false, false);
+        InventoryGui.instance.m_multiCrafting = false;
         Frames(1);
         InventoryGui gui = InventoryGui.instance;
         if (!InventoryGui.IsVisible()) return;
@@ -126,7 +127,6 @@ public sealed partial class Host
         gui.m_multiCraftAmount = amount;
         gui.OnCraftPressed();
         Frames(3);
-        gui.m_multiCrafting = false;
         Inv([]);
     }
 

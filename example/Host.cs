@@ -73,7 +73,14 @@ public sealed partial class Host
         PrintPatches();
         StubRuntime.Frame(FrameTime);
         World.Build(connect == null);
-        if (listen > 0) ZNet.instance.Listen(listen);
+        if (mods.Contains("EpicLoot")) World.EpicLoot();
+        World.Plantings();
+        StartNetwork(listen > 0 || connect != null);
+        if (listen > 0)
+        {
+            ZNet.instance.Listen(listen);
+            Print("listening on " + listen);
+        }
         if (connect != null)
         {
             string[] parts = connect.Split(':');
@@ -85,6 +92,8 @@ public sealed partial class Host
 
     public void Stop()
     {
+        apiCarried?.Dispose();
+        apiPolicy?.Dispose();
         Chainloader.Unload();
         StubRuntime.Reset();
         BepInEx.Logging.Logger.LogEvent -= Log;
@@ -166,11 +175,15 @@ public sealed partial class Host
 
     internal void Frames(int count)
     {
-        for (int i = 0; i < count; i++) StubRuntime.Frame(FrameTime);
+        for (int i = 0; i < count; i++)
+        {
+            StubRuntime.Frame(FrameTime);
+            Pace();
+        }
     }
 
     internal GameObject Find(string name) =>
-        Named.TryGetValue(name, out GameObject found) && found ? found : throw new ArgumentException("nothing named " + name);
+        Named.TryGetValue(name, out GameObject found) && found ? found : FindShared(name) ?? throw new ArgumentException("nothing named " + name);
 
     internal static int Int(string word) => int.Parse(word, CultureInfo.InvariantCulture);
 

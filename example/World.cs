@@ -93,7 +93,13 @@ internal static partial class World
         workbench.m_name = "$piece_workbench";
         var chest = Piece("piece_chest_wood", "$piece_chest_wood", typeof(Container)).GetComponent<Container>();
         chest.m_name = "$piece_chest_wood";
+        // A workbench extension raises a nearby workbench's level, so upgrades (level 2+) can be made.
+        Piece("piece_workbench_ext1", "$piece_workbench_ext1", typeof(StationExtension)).GetComponent<StationExtension>()
+            .m_craftingStation = workbench;
+        // A storage box another mod owns: API callers guard it with a container policy.
+        Piece("piece_mod_storage", "$piece_mod_storage", typeof(Container)).GetComponent<Container>().m_name = "$piece_mod_storage";
         var table = Prefab("_HammerPieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
+        Tables.Clear();
         Tables.Add(table);
         ItemPrefab("Hammer").m_itemData.m_shared.m_buildPieces = table;
         Buildable(workbench.gameObject, ("Wood", 10));

@@ -74,7 +74,8 @@ internal sealed class CustomSyncedValue<T> : CustomSyncedValueBase
 /// <summary>
 /// Sends the synced values and the lock from a server to its clients over the routed RPC
 /// "&lt;name&gt; ConfigSync": to each peer as it connects, and to all peers when a value changes.
-/// A client applies them and keeps its own value in LocalBaseValue, so its file keeps it.
+/// A client keeps its own value in LocalBaseValue, so its file keeps it; the server's value is in
+/// force while the server's lock holds, the client's own otherwise.
 /// </summary>
 [PublicAPI]
 internal sealed class ConfigSync
@@ -86,11 +87,13 @@ internal sealed class ConfigSync
     private static readonly List<ConfigSync> All = new();
     private static Harmony patches;
     private readonly List<OwnConfigEntryBase> entries = new();
-    private readonly List<CustomSyncedValueBase> values = new();
+    /// <summary>The server's value text of each entry, kept while it is applied here.</summary>
+    private readonly Dictionary<OwnConfigEntryBase, string> serverValues = new();
     private ZRoutedRpc registered;
     private bool forceLock;
     /// <summary>The server's lock while its values are applied here; null otherwise.</summary>
     private bool? serverLock;
+    private bool applying;
 
     public readonly string Name;
     public string DisplayName;
@@ -134,16 +137,21 @@ internal sealed class ConfigSync
     public SyncedConfigEntry<T> AddConfigEntry<T>(ConfigEntry<T> configEntry)
     {
         SyncedConfigEntry<T> entry = new(configEntry);
+        // A plug-in loaded again in this process binds a new entry under the same name.
+        entries.RemoveAll(e => e.BaseConfig.Definition == configEntry.Definition);
         entries.Add(entry);
-        configEntry.SettingChanged += (_, _) => Broadcast();
+        configEntry.SettingChanged += (_, _) =>
+        {
+            if (applying) return;
+            // A client's own change is its own value; the server's stays in force while locked.
+            if (entry.LocalBaseValue != null)
+            {
+                entry.LocalBaseValue = configEntry.BoxedValue;
+                if (IsLocked && serverValues.TryGetValue(entry, out string text)) Apply(entry, text);
+            }
+            Broadcast();
+        };
         return entry;
-    }
-
-    internal void AddCustomValue(CustomSyncedValueBase value)
-    {
-        values.Add(value);
-        values.Sort((a, b) => b.Priority.CompareTo(a.Priority));
-        value.ValueChanged += Broadcast;
     }
 
     /// <summary>
@@ -196,10 +204,7 @@ internal sealed class ConfigSync
         foreach (ZNetPeer peer in ZNet.instance.GetPeers()) Send(peer.m_uid);
     }
 
-    /// <summary>
-    /// The package holds the lock, then each synced entry as "section", "key", value text, then
-    /// each custom value as its identifier and value text.
-    /// </summary>
+    /// <summary>The package holds the lock, then each synced entry as "section", "key", value text.</summary>
     private void Send(long target)
     {
         if (ZRoutedRpc.instance == null) return;
@@ -213,12 +218,6 @@ internal sealed class ConfigSync
             package.Write(config.Definition.Section);
             package.Write(config.Definition.Key);
             package.Write(TomlTypeConverter.ConvertToString(config.BoxedValue, config.SettingType));
-        }
-        package.Write(values.Count);
-        foreach (CustomSyncedValueBase value in values)
-        {
-            package.Write(value.Identifier);
-            package.Write(TomlTypeConverter.ConvertToString(value.BoxedValue, value.Type));
         }
         ZRoutedRpc.instance.InvokeRoutedRPC(target, Rpc, package);
     }
@@ -234,79 +233,47 @@ internal sealed class ConfigSync
             OwnConfigEntryBase entry = entries.Find(e => e.BaseConfig.Definition.Section == section &&
                                                         e.BaseConfig.Definition.Key == key);
             if (entry is not { SynchronizedConfig: true }) continue;
-            ConfigEntryBase config = entry.BaseConfig;
             // The player's own value is kept aside once, before the first server value lands.
-            entry.LocalBaseValue ??= config.BoxedValue;
-            config.BoxedValue = TomlTypeConverter.ConvertToValue(text, config.SettingType);
-        }
-        for (int count = package.ReadInt(); count > 0; count--)
-        {
-            string identifier = package.ReadString(), text = package.ReadString();
-            CustomSyncedValueBase value = values.Find(v => v.Identifier == identifier);
-            if (value == null) continue;
-            value.LocalBaseValue ??= value.BoxedValue;
-            value.Owner = false;
-            value.BoxedValue = TomlTypeConverter.ConvertToValue(text, value.Type);
+            entry.LocalBaseValue ??= entry.BaseConfig.BoxedValue;
+            serverValues[entry] = text;
+            Apply(entry, IsLocked ? text : null);
         }
         InitialSyncDone = true;
+    }
+
+    /// <summary>Puts the server's value text in force, or the player's own value for null.</summary>
+    private void Apply(OwnConfigEntryBase entry, string text)
+    {
+        ConfigEntryBase config = entry.BaseConfig;
+        applying = true;
+        try { config.BoxedValue = text == null ? entry.LocalBaseValue : TomlTypeConverter.ConvertToValue(text, config.SettingType); }
+        finally { applying = false; }
     }
 
     private void RestoreLocal()
     {
         serverLock = null;
         InitialSyncDone = false;
+        serverValues.Clear();
         foreach (OwnConfigEntryBase entry in entries)
         {
             if (entry.LocalBaseValue == null) continue;
-            object local = entry.LocalBaseValue;
+            Apply(entry, null);
             entry.LocalBaseValue = null;
-            entry.BaseConfig.BoxedValue = local;
-        }
-        foreach (CustomSyncedValueBase value in values)
-        {
-            value.Owner = true;
-            if (value.LocalBaseValue == null) continue;
-            object local = value.LocalBaseValue;
-            value.LocalBaseValue = null;
-            value.BoxedValue = local;
         }
     }
 }
 
-/// <summary>
-/// A value synced beside the config entries. The server's value wins on clients; localIsOwner
-/// tells whether this side's value is the one in use.
-/// </summary>
+/// <summary>A value synced beside the config entries; nothing here sends one yet.</summary>
 [PublicAPI]
 internal abstract class CustomSyncedValueBase
 {
     public object LocalBaseValue;
-    internal readonly string Identifier;
-    internal readonly Type Type;
-    internal readonly int Priority;
+    public object BoxedValue { get; set; }
     protected bool localIsOwner = true;
-    private object boxedValue;
-
-    internal event Action ValueChanged;
-
-    public object BoxedValue
-    {
-        get => boxedValue;
-        set
-        {
-            boxedValue = value;
-            ValueChanged?.Invoke();
-        }
-    }
-
-    internal bool Owner { set => localIsOwner = value; }
 
     protected CustomSyncedValueBase(ConfigSync configSync, string identifier, Type type, int priority)
     {
-        Identifier = identifier;
-        Type = type;
-        Priority = priority;
-        configSync.AddCustomValue(this);
     }
 }
 

@@ -28,6 +28,8 @@ public class ConfigFile
     }
 
     public string ConfigFilePath { get; }
+    public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
+    public ICollection<ConfigDefinition> Keys => entries.Keys;
     public bool SaveOnConfigSet { get; set; } = true;
     public event EventHandler<SettingChangedEventArgs> SettingChanged;
 

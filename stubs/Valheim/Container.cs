@@ -176,11 +176,6 @@ public partial class PrivateArea : MonoBehaviour, Hoverable, Interactable
         return false;
     }
 
-    public void AddPermitted(long playerID, string playerName)
-    {
-        if (!IsPermitted(playerID)) m_nview.InvokeRPC("TogglePermitted", playerID, playerName);
-    }
-
     private void RPC_TogglePermitted(long sender, long playerID, string playerName)
     {
         if (!m_nview.IsOwner()) return;

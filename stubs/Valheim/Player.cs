@@ -66,6 +66,11 @@ public partial class Player : Humanoid
     public GameObject m_hovering;
     public float m_placePressedTime = -1000f;
     public GameObject m_placementGhost;
+    /// Where the player aims: the placement ghost stands there.
+    public Vector3 m_aimPoint;
+    /// MoreSpace while another piece stands at the ghost (within 0.5 units).
+    public enum PlacementStatus { Valid, MoreSpace }
+    private PlacementStatus m_placementStatus;
     public readonly Skills m_skills = new();
     private CraftingStation m_currentStation;
     private PieceTable m_buildPieces;
@@ -86,7 +91,8 @@ public partial class Player : Humanoid
     }
 
     public static List<Player> GetAllPlayers() => s_players;
-    public long GetPlayerID() => m_playerID;
+    /// Another peer's player reads its id from its ZDO.
+    public long GetPlayerID() => m_nview && m_nview.IsValid() && !m_nview.IsOwner() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, 0L) : m_playerID;
     public string GetPlayerName() => m_playerName;
     public bool NoCostCheat() => m_noPlacementCost;
     public override bool IsTeleporting() => m_teleporting;
@@ -117,6 +123,7 @@ public partial class Player : Humanoid
         }
         bool takeInput = !InventoryGui.IsVisible() && !Menu.IsVisible() && !Console.IsVisible() && !TextInput.IsVisible() && !Minimap.IsOpen();
         UpdatePlacement(takeInput, Time.deltaTime);
+        AutoPickup();
     }
 
     // Materials become known once they have been in the inventory.
@@ -252,7 +259,7 @@ public partial class Player : Humanoid
             m_placePressedTime = -1000f;
             Piece piece = GetSelectedPiece();
             if (!piece) return;
-            if (HaveRequirements(piece, RequirementMode.CanBuild) && TryPlacePiece(piece))
+            if (HaveRequirements(piece, RequirementMode.CanBuild) && TryPlacePiece(piece) && !NoCostCheat())
                 ConsumeResources(piece.m_resources, 0, -1, 1);
         }
         finally
@@ -265,7 +272,7 @@ public partial class Player : Humanoid
     public bool TryPlacePiece(Piece piece)
     {
         UpdatePlacementGhost(false);
-        if (!m_placementGhost || !m_placementGhost.activeSelf)
+        if (!m_placementGhost || !m_placementGhost.activeSelf || m_placementStatus != PlacementStatus.Valid)
         {
             Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
             return false;
@@ -287,12 +294,15 @@ public partial class Player : Humanoid
             CheatUtils.SetCheated(nview.GetZDO(), true);
     }
 
-    /// The ghost stands two units in front of the player, turned like the player.
+    /// The ghost stands where the player aims (m_aimPoint, set by the host), turned like the player.
     private void UpdatePlacementGhost(bool flashGuardStone)
     {
         if (!m_placementGhost) return;
-        m_placementGhost.transform.position = transform.position + transform.rotation * Vector3.forward * 2f;
+        m_placementGhost.transform.position = m_aimPoint;
         m_placementGhost.transform.rotation = transform.rotation;
+        bool blocked = StubRuntime.All.Any(g => g && g != m_placementGhost && g.activeInHierarchy && g.GetComponent<Piece>() &&
+            (g.transform.position - m_aimPoint).sqrMagnitude < 0.25f);
+        m_placementStatus = blocked ? PlacementStatus.MoreSpace : PlacementStatus.Valid;
     }
 
     /// Rebuilds the ghost of the selected piece (a copy without a network object).

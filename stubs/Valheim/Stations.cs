@@ -29,7 +29,7 @@ public partial class Switch : MonoBehaviour, Hoverable, Interactable
     public TooltipCallback m_onHover;
     public string m_name = "";
     public string m_hoverText = "";
-    public float m_holdRepeatInterval = -1f;
+    public float m_holdRepeatInterval = 0.2f;
     private float m_lastUseTime;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -192,7 +192,7 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     public Transform m_spawnPoint;
     public bool m_requireFire = true;
     public Transform[] m_fireCheckPoints;
-    public float m_fireCheckRadius = 0.25f;
+    public float m_fireCheckRadius = 1f;
     public bool m_useFuel;
     public ItemDrop m_fuelItem;
     public int m_maxFuel = 10;
@@ -204,8 +204,8 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         if (!m_nview || !m_nview.IsValid()) return;
-        if (m_addFoodSwitch) m_addFoodSwitch.m_onUse = OnAddFoodSwitch;
-        if (m_addFuelSwitch) m_addFuelSwitch.m_onUse = OnAddFuelSwitch;
+        if (m_addFoodSwitch) { m_addFoodSwitch.m_onUse = OnAddFoodSwitch; m_addFoodSwitch.m_onHover = HoverText; }
+        if (m_addFuelSwitch) { m_addFuelSwitch.m_onUse = OnAddFuelSwitch; m_addFuelSwitch.m_onHover = HoverText; }
         m_nview.Register<string>("RPC_AddItem", RPC_AddItem);
         m_nview.Register<Vector3>("RPC_RemoveDoneItem", RPC_RemoveDoneItem);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
@@ -385,7 +385,10 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public string GetHoverText()
+    public string GetHoverText() => HoverText();
+
+    // The station's text, also shown on its switches.
+    private string HoverText()
     {
         string text = m_name;
         for (int i = 0; i < m_slots.Length; i++)
@@ -436,7 +439,7 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
     internal static bool BurningNear(Vector3 point, float radius)
     {
         foreach (Fireplace fire in s_all)
-            if (fire && fire.IsBurning() && (fire.transform.position - point).sqrMagnitude <= (radius + 1f) * (radius + 1f)) return true;
+            if (fire && fire.IsBurning() && (fire.transform.position - point).sqrMagnitude <= radius * radius) return true;
         return false;
     }
 
@@ -470,6 +473,7 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
         if (!m_canRefill || !m_fuelItem || item == null || item.m_shared.m_name != m_fuelItem.m_itemData.m_shared.m_name) return false;
         if (Mathf.CeilToInt(State.GetFloat(ZDOVars.s_fuel, 0f)) >= m_maxFuel) { StationStandIn.Say(user, "$msg_cantaddmore " + item.m_shared.m_name); return true; }
         StationStandIn.Say(user, "$msg_fireadding " + item.m_shared.m_name);
+        m_lastUseTime = Time.time;
         user.GetInventory().RemoveItem(item, 1);
         m_nview.InvokeRPC("RPC_AddFuel");
         return true;

@@ -273,6 +273,8 @@ public partial class ZDOMan
     private readonly List<ZDOPeer> m_peers = new();
     private readonly List<ZDOID> m_destroySendList = new();
     private uint m_nextUid = 1;
+    /// While set, changes wait here (a slow link: the other peers keep seeing the old data).
+    public bool m_holdChanges;
 
     public ZDOMan() => instance = this;
 
@@ -328,6 +330,7 @@ public partial class ZDOMan
     /// every object, a client the objects it owns.
     internal void Update()
     {
+        if (m_holdChanges) return;
         foreach (ZDOPeer peer in m_peers)
         {
             if (!peer.m_peer.IsReady()) continue;

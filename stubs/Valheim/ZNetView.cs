@@ -150,8 +150,10 @@ public partial class ZNetScene : MonoBehaviour
 
     private void Update()
     {
+        // Owned objects write where they are; the others stand where their owner last said.
         foreach ((ZDO zdo, ZNetView view) in m_instances.ToArray())
             if (view && zdo.IsOwner()) { zdo.SetPosition(view.transform.position); zdo.SetRotation(view.transform.rotation); }
+            else if (view) { view.transform.position = zdo.GetPosition(); view.transform.rotation = zdo.GetRotation(); }
         if (ZDOMan.instance == null) return;
         foreach (ZDO zdo in ZDOMan.instance.Objects.ToArray())
         {
