@@ -74,6 +74,7 @@ public sealed partial class Host
         StubRuntime.Frame(FrameTime);
         World.Build(connect == null);
         if (mods.Contains("EpicLoot")) World.EpicLoot();
+        if (mods.Contains("PathOfValheiman")) World.Pov();
         World.Plantings();
         StartNetwork(listen > 0 || connect != null);
         if (listen > 0)

@@ -202,7 +202,7 @@ internal sealed class Plugin : BaseUnityPlugin
             Logger.LogError($"Could not install crafting patches. {failure}");
             return;
         }
-        collectionPatches = new Harmony(CollectionPatchOwner);
+        collectionPatches = new Harmony("zenritor.CraftFrom.Collection");
         try
         {
             collectionPatches.CreateClassProcessor(typeof(CookingSlotIdentity)).Patch();

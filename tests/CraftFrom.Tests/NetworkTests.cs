@@ -119,6 +119,30 @@ public class NetworkTests
     }
 
     [Fact]
+    public void ALateBuildGrantIsDroppedOnceTheGhostMoved()
+    {
+        var (server, client) = Start(2);
+        using (server)
+        using (client)
+        {
+            client.Expect("c1: contents: Wood x20", "look c1");
+            // The server holds its changes back, so the chest's handoff reaches the client late.
+            server.Send("lag on");
+            client.Send("give Wood 2", "select wood_wall", "aim 5 0", "press", "frames 2", "aim 6 0");
+            client.Expect("selected wood_wall");
+            server.Send("lag off");
+            client.Send("wait 2");
+            Assert.Contains("inventory: Wood x2", client.Expect("inventory:", "inv"));
+            client.Expect("c1: contents: Wood x20", "look c1");
+            // Left where it is, the same late grant places the piece and pays from the chest.
+            server.Send("lag on");
+            client.Send("aim 3 0", "press", "frames 2");
+            server.Send("lag off");
+            client.Expect("c1: contents: Wood x12", "look c1");
+        }
+    }
+
+    [Fact]
     public void ServerRefusesAClaimFromWhereItLastSawTheClient()
     {
         var (server, client) = Start(38);

@@ -1,0 +1,32 @@
+// The example host's world data for Path of Valheiman (with --with PathOfValheiman): a cauldron and its
+// stew, the rune carver table with a rune-dust recipe, runic anvils and rune vaults, and a unique blade
+// that the carver table repairs for dust.
+using System.Linq;
+using PassiveTree;
+
+namespace CraftFrom.Example;
+
+internal static partial class World
+{
+    internal static void Pov()
+    {
+        Item("PT_AzuriteDust", "$item_pt_azuritedust", 100);
+        Item("PT_RuneBlank", "$item_pt_runeblank", 20);
+        Item("PT_UniqueBlade", "$item_pt_uniqueblade", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        Item("MeatStew", "$item_meatstew", 10, ItemDrop.ItemData.ItemType.Consumable);
+        var cauldron = Piece("piece_cauldron", "$piece_cauldron", typeof(CraftingStation));
+        cauldron.GetComponent<CraftingStation>().m_name = "$piece_cauldron";
+        var table = Piece("PT_RuneCarverTable", "$piece_pt_runecarver", typeof(CraftingStation));
+        table.GetComponent<CraftingStation>().m_name = "$piece_pt_runecarver";
+        var anvil = Piece("PT_RunicAnvil", "$piece_pt_runicanvil", typeof(Container), typeof(PassiveTree.RunicCraft.Anvil.Store));
+        anvil.GetComponent<Container>().m_name = "$piece_pt_runicanvil";
+        var vault = Piece("PT_RuneVault", "$piece_pt_runevault", typeof(Container), typeof(RuneChest.Store));
+        vault.GetComponent<Container>().m_name = "$piece_pt_runevault";
+        ZNetScene.instance.m_prefabs.AddRange([cauldron, table, anvil, vault,
+            .. new[] { "PT_AzuriteDust", "PT_RuneBlank", "PT_UniqueBlade", "MeatStew" }.Select(name => ItemPrefab(name).gameObject)]);
+        Recipe("MeatStew", 1, cauldron.GetComponent<CraftingStation>(), ("RawMeat", 2));
+        Recipe("PT_RuneBlank", 1, table.GetComponent<CraftingStation>(), ("PT_AzuriteDust", 5));
+        // Not craftable here; the recipe names the table that repairs it.
+        Recipe("PT_UniqueBlade", 1, table.GetComponent<CraftingStation>(), ("PT_AzuriteDust", 50)).m_enabled = false;
+    }
+}
