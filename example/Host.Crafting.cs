@@ -89,7 +89,7 @@ public sealed partial class Host
     {
         Find(args[0]).GetComponent<CraftingStation>().Interact(Player, false, false);
         InventoryGui.instance.m_multiCrafting = false;
-        Frames(1);
+        Frames(5); // past the chest catalogue's rescan interval
         InventoryGui gui = InventoryGui.instance;
         if (!InventoryGui.IsVisible()) return;
         for (int i = 0; i < gui.m_availableRecipes.Count; i++)

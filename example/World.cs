@@ -41,8 +41,10 @@ internal static partial class World
 
     internal static GameObject Prefab(string name, params System.Type[] components)
     {
-        var prefab = new GameObject(name, components);
+        // Under the inactive root before its components are added, so none of them wakes.
+        var prefab = new GameObject(name);
         prefab.transform.SetParent(prefabs.transform);
+        foreach (System.Type component in components) prefab.AddComponent(component);
         return prefab;
     }
 

@@ -156,7 +156,18 @@ public partial class Transform : Component, IEnumerable
 {
     internal Transform parentT;
     internal List<Transform> children = new();
-    public Vector3 position { get; set; }
+    private Vector3 worldPosition;
+    /// World space; children move along with their parent.
+    public Vector3 position
+    {
+        get => worldPosition;
+        set
+        {
+            Vector3 delta = value - worldPosition;
+            worldPosition = value;
+            foreach (Transform child in children) child.position += delta;
+        }
+    }
     public Quaternion rotation { get; set; } = Quaternion.identity;
     public Vector3 localScale { get; set; } = Vector3.one;
 
@@ -317,6 +328,14 @@ public static partial class StubRuntime
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (!f.FieldType.IsValueType && f.GetValue(o) is Object value && map.TryGetValue(value, out object counterpart))
                         f.SetValue(o, counterpart);
+                    else if (f.GetValue(o) is Object[] array && array.Any(e => e is not null && map.ContainsKey(e)))
+                    {
+                        // Arrays of the clone's own parts point at the clone's counterparts.
+                        var copied = (Object[])array.Clone();
+                        for (int i = 0; i < copied.Length; i++)
+                            if (copied[i] is not null && map.TryGetValue(copied[i], out object part)) copied[i] = (Object)part;
+                        f.SetValue(o, copied);
+                    }
         Live.AddRange(created);
         if (parent is not null)
         {
