@@ -13,9 +13,7 @@ public class ManualLogSource(string sourceName)
     public void Log(LogLevel level, object data) => Logger.Write(level, SourceName, data?.ToString());
     public void LogError(object data) => Log(LogLevel.Error, data);
     public void LogWarning(object data) => Log(LogLevel.Warning, data);
-    public void LogMessage(object data) => Log(LogLevel.Message, data);
     public void LogInfo(object data) => Log(LogLevel.Info, data);
-    public void LogDebug(object data) => Log(LogLevel.Debug, data);
 }
 
 public static class Logger

@@ -237,7 +237,6 @@ public static partial class StubRuntime
             InFrame = false;
             foreach (Object o in Pending.ToArray()) DestroyNow(o);
             Pending.Clear();
-            Input.EndFrame();
         }
     }
 

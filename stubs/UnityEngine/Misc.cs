@@ -21,18 +21,16 @@ public static partial class Time
 
 public static partial class Input
 {
-    private static readonly HashSet<KeyCode> Held = new(), Down = new(), Up = new();
+    private static readonly HashSet<KeyCode> Held = new();
     public static bool GetKey(KeyCode key) => Held.Contains(key);
-    public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-    public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
 
-    /// Stand-in only: the host presses or releases a key; the down/up edge lasts for the next frame.
+    /// Stand-in only: the host holds or releases a key.
     public static void SetKey(KeyCode key, bool held)
     {
-        if (held ? Held.Add(key) : Held.Remove(key)) (held ? Down : Up).Add(key);
+        if (held) Held.Add(key);
+        else Held.Remove(key);
     }
-    internal static void EndFrame() { Down.Clear(); Up.Clear(); }
-    internal static void Clear() { Held.Clear(); EndFrame(); }
+    internal static void Clear() => Held.Clear();
 }
 
 public enum KeyCode

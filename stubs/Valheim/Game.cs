@@ -36,7 +36,6 @@ public partial class ZoneSystem : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
     public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key);
 }
 
 /// Game text: `$token` words are replaced from a dictionary; unknown tokens stay as they are.

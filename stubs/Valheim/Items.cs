@@ -184,7 +184,6 @@ public partial class Inventory
         return null;
     }
 
-    public bool HaveEmptySlot() => FindEmptySlot() != null;
 
     private bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b) => a.m_shared.m_name == b.m_shared.m_name &&
         a.m_quality == b.m_quality && a.m_worldLevel == b.m_worldLevel && a.m_stack < a.m_shared.m_maxStackSize;

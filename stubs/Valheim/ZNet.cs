@@ -202,12 +202,10 @@ public partial class ZNet : MonoBehaviour
 
     public static long GetUID() => s_uid;
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
     public List<ZNetPeer> GetPeers() => m_peers;
     public ZNetPeer GetPeer(long uid) => uid == 0L ? null : m_peers.Find(p => p.m_uid == uid);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
     public double GetTimeSeconds() => m_timeOffset + Time.time;
-    public DateTime GetTime() => new((long)(GetTimeSeconds() * TimeSpan.TicksPerSecond));
 
     /// Adds a connection to another peer. A client introduces itself at once; each side adds the
     /// peer to ZDOMan and ZRoutedRpc when the other side's introduction arrives (the server first).

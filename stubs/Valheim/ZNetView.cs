@@ -47,11 +47,6 @@ public partial class ZNetView : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
 
-    public void ClaimOwnership()
-    {
-        if (m_zdo != null && !m_zdo.IsOwner()) m_zdo.SetOwner(ZNet.GetUID());
-    }
-
     /// Removes the object and its ZDO through ZNetScene.
     public void Destroy()
     {

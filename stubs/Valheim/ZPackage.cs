@@ -62,7 +62,6 @@ public partial class ZPackage
     public int Size() => (int)m_stream.Length;
     public byte[] GetArray() => m_stream.ToArray();
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
 
     public void Clear()
     {
