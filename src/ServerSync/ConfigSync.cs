@@ -264,7 +264,7 @@ internal sealed class ConfigSync
     }
 }
 
-/// <summary>A value synced beside the config entries; nothing here sends one yet.</summary>
+/// <summary>A value synced beside the config entries. The plug-in declares none, so it holds only its state.</summary>
 [PublicAPI]
 internal abstract class CustomSyncedValueBase
 {
