@@ -70,4 +70,39 @@ public class StationTests
         Assert.Equal(4, s.Count("c1", "Bones"));
         Assert.Equal(4, s.Count("player", "TurretBolt"));
     }
+
+    [Fact]
+    public void HeldRepeatsAddNothingWhileFillAllIsHeld()
+    {
+        using Session s = Smelter("know CopperOre Coal", "give Wood 20", "give TurretBolt 5", "place fire_pit fire 1 0",
+            "place piece_turret tur -1 -1", "wait 1", "key LeftShift down");
+        Interactable[] held = [s.Host.Named["sm"].transform.Find("ore").GetComponent<Switch>(),
+            s.Host.Named["tur"].GetComponent<Turret>(), s.Host.Named["fire"].GetComponent<Fireplace>()];
+        foreach (Interactable used in held) used.Interact(Player.m_localPlayer, true, false);
+        string look = s.Run("frames 2", "look sm", "look tur", "look fire");
+        Assert.Contains("ore 0/10", look);
+        Assert.Contains("ammo 0/40", look);
+        Assert.Contains("fuel 3/10", look);
+        // Without fill-all a held repeat adds one unit.
+        s.Run("key LeftShift up");
+        foreach (Interactable used in held) used.Interact(Player.m_localPlayer, true, false);
+        look = s.Run("frames 2", "look sm", "look tur", "look fire");
+        Assert.Contains("ore 1/10", look);
+        Assert.Contains("ammo 1/40", look);
+        Assert.Contains("fuel 4/10", look);
+    }
+
+    [Fact]
+    public void ALitFireThatTurnsOffAndAnExposedFermenterKeepTheirOwnUse()
+    {
+        using var s = new Session();
+        s.Run("chest c1 0 -2 Wood 20 MeadBaseTasty 2", "know Wood MeadBaseTasty", "place fire_pit fire 1 0", "place fermenter fer -1 0");
+        s.Host.Named["fire"].GetComponent<Fireplace>().m_canTurnOff = true;
+        s.Host.Named["fer"].GetComponent<Fermenter>().m_sheltered = false;
+        Assert.Contains("fire: fuel 3/10, out", s.Run("use fire"));
+        Assert.Contains("fire: fuel 10/10", s.Run("key LeftShift down", "use fire"));
+        Assert.Contains("fer: fermenter Empty", s.Run("use fer"));
+        Assert.Equal(13, s.Count("c1", "Wood"));
+        Assert.Equal(2, s.Count("c1", "MeadBaseTasty"));
+    }
 }
