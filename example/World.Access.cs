@@ -9,7 +9,7 @@ internal static partial class World
     internal static GameObject AccessPrefab(string name)
     {
         if (ZNetScene.instance.GetPrefab(name) is { } found) return found;
-        GameObject prefab = name switch
+        return name switch
         {
             "guard_stone" => Piece(name, "$piece_guardstone", typeof(PrivateArea)),
             "guard_stone_stu" => Piece(name, "$piece_guardstone", typeof(PrivateArea), typeof(STUWard.ManagedWard)),
@@ -17,8 +17,6 @@ internal static partial class World
             "Cart" => Cart(),
             _ => throw new System.ArgumentException("no prefab " + name),
         };
-        ZNetScene.instance.m_prefabs.Add(prefab);
-        return prefab;
     }
 
     /// A cart whose container lives on a child and keeps its items in the cart's ZDO.

@@ -1,5 +1,4 @@
 // The example host's world data for building: the cultivator and a planting (a piece that grows).
-using System.Linq;
 using UnityEngine;
 
 namespace CraftFrom.Example;
@@ -10,13 +9,11 @@ internal static partial class World
     internal static void Plantings()
     {
         if (ObjectDB.instance.GetItemPrefab("Cultivator")) return;
-        int before = prefabs.transform.childCount;
         Item("CarrotSeeds", "$item_carrotseeds", 100);
         var table = Prefab("_CultivatorPieceTable", typeof(PieceTable)).GetComponent<PieceTable>();
         Item("Cultivator", "$item_cultivator", 1, ItemDrop.ItemData.ItemType.Tool).m_itemData.m_shared.m_buildPieces = table;
         GameObject sapling = Piece("sapling_carrot", "$piece_sapling_carrot", typeof(Plant));
         sapling.GetComponent<Piece>().m_resources = Costs(("CarrotSeeds", 1));
         table.m_pieces.Add(sapling);
-        ZNetScene.instance.m_prefabs.AddRange(prefabs.transform.Children().Skip(before).Select(t => t.gameObject));
     }
 }

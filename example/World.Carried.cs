@@ -10,7 +10,6 @@ internal static partial class World
     internal static void Carried()
     {
         if (ObjectDB.instance.GetItemPrefab("Backpack")) return;
-        int first = prefabs.transform.childCount;
         Item("Backpack", "$item_backpack", 1, ItemDrop.ItemData.ItemType.Misc);
         Item("GemBag", "$item_gembag", 1, ItemDrop.ItemData.ItemType.Misc);
         Item("Quiver", "$item_quiver", 1, ItemDrop.ItemData.ItemType.Misc);
@@ -27,6 +26,5 @@ internal static partial class World
         Recipe("ArrowFire", 10, workbench, ("ArrowWood", 10));
         Recipe("RubyRing", 1, workbench, ("Ruby", 10));
         Recipe("Whetstone", 1, workbench, ("Stone", 5));
-        for (int i = first; i < prefabs.transform.childCount; i++) ZNetScene.instance.m_prefabs.Add(prefabs.transform.GetChild(i).gameObject);
     }
 }

@@ -6,11 +6,10 @@ internal static partial class World
 {
     internal static void EpicLoot()
     {
-        ZNetScene.instance.m_prefabs.AddRange([
-            Item("MagicEssence", "$item_magicessence", 100).gameObject,
-            Item("RareEssence", "$item_rareessence", 100).gameObject,
-            Item("Runestone", "$item_runestone", 50).gameObject,
-            Item("Rune", "$item_rune", 1).gameObject,
-            Piece("piece_enchantingtable", "$piece_enchantingtable")]);
+        Item("MagicEssence", "$item_magicessence", 100);
+        Item("RareEssence", "$item_rareessence", 100);
+        Item("Runestone", "$item_runestone", 50);
+        Item("Rune", "$item_rune", 1);
+        Piece("piece_enchantingtable", "$piece_enchantingtable");
     }
 }

@@ -1,7 +1,6 @@
 // The example host's world data for Path of Valheiman (with --with PathOfValheiman): a cauldron and its
 // stew, the rune carver table with a rune-dust recipe, runic anvils and rune vaults, and a unique blade
 // that the carver table repairs for dust.
-using System.Linq;
 using PassiveTree;
 
 namespace CraftFrom.Example;
@@ -22,8 +21,6 @@ internal static partial class World
         anvil.GetComponent<Container>().m_name = "$piece_pt_runicanvil";
         var vault = Piece("PT_RuneVault", "$piece_pt_runevault", typeof(Container), typeof(RuneChest.Store));
         vault.GetComponent<Container>().m_name = "$piece_pt_runevault";
-        ZNetScene.instance.m_prefabs.AddRange([cauldron, table, anvil, vault,
-            .. new[] { "PT_AzuriteDust", "PT_RuneBlank", "PT_UniqueBlade", "MeatStew" }.Select(name => ItemPrefab(name).gameObject)]);
         Recipe("MeatStew", 1, cauldron.GetComponent<CraftingStation>(), ("RawMeat", 2));
         Recipe("PT_RuneBlank", 1, table.GetComponent<CraftingStation>(), ("PT_AzuriteDust", 5));
         // Not craftable here; the recipe names the table that repairs it.

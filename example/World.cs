@@ -21,14 +21,13 @@ internal static partial class World
         prefabs.SetActive(false);
         ZNet.m_openServer = server;
         new GameObject("_ZNet").AddComponent<ZNet>();
-        var scene = new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+        new GameObject("_ZNetScene").AddComponent<ZNetScene>();
         new GameObject("_Game", typeof(Game), typeof(ZoneSystem), typeof(ObjectDB), typeof(MessageHud), typeof(Hud),
             typeof(InventoryGui));
         ItemDrops();
         Pieces();
         Stations();
         Game.instance.m_playerPrefab = Prefab("Player", typeof(ZNetView), typeof(Player));
-        scene.m_prefabs.AddRange(prefabs.transform.Children().Select(t => t.gameObject));
     }
 
     internal static Player SpawnPlayer()
@@ -45,6 +44,7 @@ internal static partial class World
         var prefab = new GameObject(name);
         prefab.transform.SetParent(prefabs.transform);
         foreach (System.Type component in components) prefab.AddComponent(component);
+        ZNetScene.instance.m_prefabs.Add(prefab);
         return prefab;
     }
 
@@ -125,11 +125,6 @@ internal static partial class World
     {
         piece.GetComponent<Piece>().m_resources = Costs(costs);
         Tables[0].m_pieces.Add(piece);
-    }
-
-    private static IEnumerable<Transform> Children(this Transform parent)
-    {
-        for (int i = 0; i < parent.childCount; i++) yield return parent.GetChild(i);
     }
 
     /// <summary>Places a copy of a prefab at x, z with the local player as its creator.</summary>
