@@ -88,7 +88,7 @@ namespace CraftFrom {
                 }
                 // With everything in place, Groundwork decides whether the planting may use shared
                 // materials.
-                return !shared(player, piece);
+                return shared(player, piece);
             } catch (Exception e) {
                 Warn(e.GetBaseException().Message);
                 return planned;

@@ -183,9 +183,10 @@ namespace CraftFrom
                     return ProductionFacilities.FermenterEmpty(fermenter) || PovStations.Ready(fermenter) ? double.NaN
                         : fermenter.m_fermentationDuration - ProductionFacilities.FermentationTime(fermenter);
                 case Smelter smelter:
-                    // One ore per m_secPerProduct, each burning m_fuelPerProduct fuel.
+                    // One ore per m_secPerProduct, each burning m_fuelPerProduct fuel; the ore in
+                    // work is s_bakeTimer seconds along.
                     return fuel ? ProductionFacilities.Fuel(smelter) / smelter.m_fuelPerProduct * smelter.m_secPerProduct
-                        : state.GetInt(ZDOVars.s_queued) * (double)smelter.m_secPerProduct;
+                        : state.GetInt(ZDOVars.s_queued) * (double)smelter.m_secPerProduct - state.GetFloat(ZDOVars.s_bakeTimer);
                 case CookingStation cooking when !fuel:
                     double next = double.NaN;
                     for (int index = 0; index < cooking.m_slots.Length; index++)

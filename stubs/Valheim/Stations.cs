@@ -138,7 +138,7 @@ public partial class Smelter : MonoBehaviour
         if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
     }
 
-    // Called every frame; progress is kept in ZDO "accTime".
+    // Called every frame; the progress of the ore in work is kept in ZDO s_bakeTimer.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateSmelter()
     {
@@ -146,10 +146,10 @@ public partial class Smelter : MonoBehaviour
         ZDO zdo = m_nview.GetZDO();
         int queued = GetQueueSize();
         bool fueled = !m_fuelItem || m_maxFuel <= 0 || GetFuel() >= m_fuelPerProduct;
-        if (queued == 0 || !fueled) { zdo.Set("accTime", 0f); return; }
-        float acc = zdo.GetFloat("accTime", 0f) + Time.deltaTime;
-        if (acc < m_secPerProduct) { zdo.Set("accTime", acc); return; }
-        zdo.Set("accTime", acc - m_secPerProduct);
+        if (queued == 0 || !fueled) { zdo.Set(ZDOVars.s_bakeTimer, 0f); return; }
+        float acc = zdo.GetFloat(ZDOVars.s_bakeTimer, 0f) + Time.deltaTime;
+        if (acc < m_secPerProduct) { zdo.Set(ZDOVars.s_bakeTimer, acc); return; }
+        zdo.Set(ZDOVars.s_bakeTimer, acc - m_secPerProduct);
         ItemConversion conversion = GetItemConversion(zdo.GetString("item0", ""));
         for (int i = 0; i + 1 < queued; i++) zdo.Set("item" + i, zdo.GetString("item" + (i + 1), ""));
         zdo.Set("item" + (queued - 1), "");

@@ -415,4 +415,5 @@ public static partial class ZDOVars
     public static readonly int s_permitted = "permitted".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
     public static readonly int s_dead = "dead".GetStableHashCode();
+    public static readonly int s_bakeTimer = "bakeTimer".GetStableHashCode();
 }

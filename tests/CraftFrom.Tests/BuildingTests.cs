@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using HarmonyLib;
 using Xunit;
 
@@ -76,11 +78,25 @@ public class BuildingTests
     }
 
     [Fact]
-    public void AGroundworkPlantingThatSharesMaterialsIsPaidFromAChest()
+    public void AGroundworkPlantingIsPaidFromAChestUnlessGroundworkFundsIt()
     {
-        using var session = new Session("--with", "Groundwork");
-        session.Run("give CarrotSeeds 1", "chest c1 2 0 CarrotSeeds 5", "build sapling_carrot 4 0");
-        Assert.Contains("placed sapling_carrot", session.Run("build sapling_carrot 6 0"));
-        Assert.Equal(4, session.Count("c1", "CarrotSeeds"));
+        string[] plant = ["give CarrotSeeds 1", "chest c1 2 0 CarrotSeeds 5", "build sapling_carrot 4 0"];
+        using (var session = new Session("--with", "Groundwork"))
+        {
+            session.Run(plant);
+            Assert.Contains("placed sapling_carrot", session.Run("build sapling_carrot 6 0"));
+            Assert.Equal(4, session.Count("c1", "CarrotSeeds"));
+        }
+        // Groundwork's .cfg, written before start, has it fund plantings itself: the game pays them.
+        string root = Path.Combine(Path.GetTempPath(), "craftfrom-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(root, "config"));
+        File.WriteAllText(Path.Combine(root, "config", "zenritor.Groundwork.cfg"), "[Planting]\nFunds plantings itself = true\n");
+        using (var session = new Session("--root", root, "--with", "Groundwork"))
+        {
+            Assert.Contains("placed sapling_carrot", session.Run(plant));
+            Assert.Contains("not placed sapling_carrot", session.Run("build sapling_carrot 6 0"));
+            Assert.Equal((0, 5), (session.Count("player", "CarrotSeeds"), session.Count("c1", "CarrotSeeds")));
+        }
+        Directory.Delete(root, true);
     }
 }

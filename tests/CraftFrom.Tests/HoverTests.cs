@@ -63,4 +63,14 @@ public class HoverTests
         Assert.Contains("hover Ready in 0:55", s.Run("hover fer"));
         Assert.DoesNotContain("Ready in", s.Run("config \"2 - Client\" ShowStationIconsAndTimers false", "hover fer"));
     }
+
+    [Fact]
+    public void SmelterTimeLeftCountsDownWhileAnOreSmelts()
+    {
+        using var s = new Session();
+        s.Run("know CopperOre Coal", "chest c1 2 0 CopperOre 5 Coal 5", "place smelter s1 1 0",
+            "use s1 fuel", "use s1 fuel", "use s1 ore", "use s1 ore");
+        Assert.Contains("hover Ready in 1:00", s.Run("hover s1 ore"));
+        Assert.Contains("hover Ready in 0:48", s.Run("wait 12", "hover s1 ore"));
+    }
 }

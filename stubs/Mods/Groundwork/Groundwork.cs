@@ -1,7 +1,9 @@
 // Stand-in for the Groundwork mod (the mod is not available here); written from CraftFrom's callers (src/BuildingRouting.cs).
 // Groundwork owns plantings (pieces that grow): each needs room from other plants, placing one too
-// close is refused, and a planting may be paid from shared (nearby chest) materials when its
-// config allows. Its three patches on the game's building methods carry those rules.
+// close is refused, and, when its config says so, Groundwork funds plantings itself from its shared
+// materials (here paid as the game pays them, from the player's inventory), so CraftFrom steps aside;
+// otherwise CraftFrom pays them from nearby chests. Its three patches on the game's building methods
+// carry those rules.
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -17,12 +19,12 @@ namespace Groundwork;
 [BepInPlugin("zenritor.Groundwork", "Groundwork", "1.0.0")]
 public class GroundworkPlugin : BaseUnityPlugin
 {
-    internal static ConfigEntry<bool> SharedMaterials;
+    internal static ConfigEntry<bool> FundsPlantings;
     private readonly Harmony harmony = new("zenritor.Groundwork");
 
     private void Awake()
     {
-        SharedMaterials = Config.Bind("Planting", "Shared materials", true, new ConfigDescription("Plantings may be paid from nearby chests."));
+        FundsPlantings = Config.Bind("Planting", "Funds plantings itself", false, new ConfigDescription("Groundwork pays plantings from its shared materials itself; off, CraftFrom pays them from nearby chests."));
         harmony.Patch(AccessTools.DeclaredMethod(typeof(Player), "HaveRequirements", [typeof(Piece), typeof(Player.RequirementMode)]),
             transpiler: new HarmonyMethod(typeof(CraftFromCompatSystem), "RequirementsTranspiler"));
         harmony.Patch(AccessTools.DeclaredMethod(typeof(Player), "PlacePiece"),
@@ -65,9 +67,9 @@ public static class MassPlantingSystem
     internal static PlantingBatch _sharedPlantingBatch;
     internal static bool _placingBatch;
 
-    /// Whether the planting may be paid from shared materials.
+    /// Whether Groundwork funds the planting itself, from its shared materials.
     public static bool UsesSharedMaterials(Player player, Piece piece) =>
-        GroundworkPlugin.SharedMaterials.Value && CultivationSystem.TryGetPlanting(piece, out _);
+        GroundworkPlugin.FundsPlantings.Value && CultivationSystem.TryGetPlanting(piece, out _);
 }
 
 public sealed class PlantingBatch
