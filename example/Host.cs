@@ -43,13 +43,15 @@ public sealed partial class Host
     }
 
     /// <summary>
-    /// Options: --with NAME (a mod stand-in, repeatable), --root DIR (the BepInEx folder),
-    /// --listen PORT or --connect HOST:PORT (two hosts over loopback).
+    /// Options: --with NAME (a mod stand-in, repeatable), --root DIR (the BepInEx folder, and a
+    /// server's adminlist.txt), --listen PORT or --connect HOST:PORT (two hosts over loopback),
+    /// --player ID (the player's id, e.g. one a server's admin list names).
     /// </summary>
     public void Start(params string[] args)
     {
         string root = Path.Combine(AppContext.BaseDirectory, "BepInEx");
         int listen = 0;
+        long player = 0;
         string connect = null;
         for (int i = 0; i < args.Length; i++)
         {
@@ -59,11 +61,13 @@ public sealed partial class Host
                 case "--root": root = args[++i]; break;
                 case "--listen": listen = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
                 case "--connect": connect = args[++i]; break;
+                case "--player": player = long.Parse(args[++i], CultureInfo.InvariantCulture); break;
                 default: throw new ArgumentException("Unknown option " + args[i]);
             }
         }
         StubRuntime.Reset();
         Paths.SetRoot(root);
+        ZNet.m_saveFolder = root;
         BepInEx.Logging.Logger.LogEvent += Log;
         Debug.Sink = text => Print("[Unity] " + text);
         var assemblies = new List<Assembly> { Assembly.Load("CraftFrom") };
@@ -76,6 +80,8 @@ public sealed partial class Host
         if (mods.Contains("EpicLoot")) World.EpicLoot();
         if (mods.Contains("PathOfValheiman")) World.Pov();
         World.Plantings();
+        // The player exists before connecting, so the server learns its id with the handshake.
+        World.SpawnPlayer(player);
         StartNetwork(listen > 0 || connect != null);
         if (listen > 0)
         {
@@ -87,7 +93,6 @@ public sealed partial class Host
             string[] parts = connect.Split(':');
             ZNet.instance.ConnectTo(parts[0], int.Parse(parts[1], CultureInfo.InvariantCulture));
         }
-        World.SpawnPlayer();
         Frames(2);
     }
 

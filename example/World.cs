@@ -30,10 +30,11 @@ internal static partial class World
         Game.instance.m_playerPrefab = Prefab("Player", typeof(ZNetView), typeof(Player));
     }
 
-    internal static Player SpawnPlayer()
+    internal static Player SpawnPlayer(long id)
     {
         var player = Object.Instantiate(Game.instance.m_playerPrefab, Vector3.zero, Quaternion.identity).GetComponent<Player>();
         player.name = "Player";
+        if (id != 0L) player.m_playerID = id;
         Player.m_localPlayer = player;
         return player;
     }

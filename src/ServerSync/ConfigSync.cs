@@ -81,7 +81,8 @@ internal sealed class CustomSyncedValue<T> : CustomSyncedValueBase
 internal sealed class ConfigSync
 {
     /// <summary>
-    /// Static, so it outlives a session; the plug-in clears it when this process starts a server.
+    /// Set on a client whose server lists it as an admin: the lock does not hold for it. Static, so
+    /// it outlives a session; the plug-in clears it when this process starts a server.
     /// </summary>
     private static bool lockExempt;
     private static readonly List<ConfigSync> All = new();
@@ -204,12 +205,16 @@ internal sealed class ConfigSync
         foreach (ZNetPeer peer in ZNet.instance.GetPeers()) Send(peer.m_uid);
     }
 
-    /// <summary>The package holds the lock, then each synced entry as "section", "key", value text.</summary>
+    /// <summary>
+    /// The package holds the lock, whether the server's admin list holds the target's player, then
+    /// each synced entry as "section", "key", value text.
+    /// </summary>
     private void Send(long target)
     {
         if (ZRoutedRpc.instance == null) return;
         ZPackage package = new();
         package.Write(IsLocked);
+        package.Write(ZNet.instance.GetPeer(target) is { } peer && ZNet.instance.IsAdmin(peer.m_playerID));
         List<OwnConfigEntryBase> synced = entries.FindAll(entry => entry.SynchronizedConfig);
         package.Write(synced.Count);
         foreach (OwnConfigEntryBase entry in synced)
@@ -227,6 +232,7 @@ internal sealed class ConfigSync
         // Only a client takes values, and only from its server.
         if (!ZNet.instance || ZNet.instance.IsServer() || ZNet.instance.GetServerPeer()?.m_uid != sender) return;
         serverLock = package.ReadBool();
+        lockExempt = package.ReadBool();
         for (int count = package.ReadInt(); count > 0; count--)
         {
             string section = package.ReadString(), key = package.ReadString(), text = package.ReadString();

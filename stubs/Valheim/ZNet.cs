@@ -188,6 +188,10 @@ public partial class ZNet : MonoBehaviour
     private ZDOID m_sentCharacter = ZDOID.None;
     private TcpListener m_listener;
     private readonly ConcurrentQueue<TcpClient> m_accepted = new();
+    /// Set by the host: the folder of the server's adminlist.txt.
+    public static string m_saveFolder = "";
+    /// The server's admins by player id: adminlist.txt's lines when the server starts, or added at run time.
+    public readonly HashSet<long> m_adminList = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -195,10 +199,16 @@ public partial class ZNet : MonoBehaviour
         instance = this;
         m_isServer = m_openServer;
         s_uid = System.Random.Shared.NextInt64(1L, long.MaxValue);
+        string admins = Path.Combine(m_saveFolder, "adminlist.txt");
+        if (m_isServer && File.Exists(admins))
+            foreach (string line in File.ReadAllLines(admins))
+                if (long.TryParse(line.Trim(), out long id)) m_adminList.Add(id);
         ZDOExtraData.Reset();
         new ZRoutedRpc(m_isServer);
         new ZDOMan();
     }
+
+    public bool IsAdmin(long playerID) => m_adminList.Contains(playerID);
 
     public static long GetUID() => s_uid;
     public bool IsServer() => m_isServer;

@@ -88,4 +88,26 @@ public class SettingsTests
         server.Send("lock off");
         Assert.Contains("unlocked, synced from the server", client.Expect("Search range = 40:", "settings"));
     }
+
+    [Fact]
+    public void AnAdminClientKeepsItsOwnRangeUnderTheServersLock()
+    {
+        int port = NetworkTests.FreePort();
+        string root = Path.Combine(Path.GetTempPath(), "craftfrom-admin-" + System.Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        File.WriteAllText(Path.Combine(root, "adminlist.txt"), "4242\n");
+        try
+        {
+            using var server = new NetworkTests.Peer("--root", root, "--listen", port.ToString());
+            server.Send("config \"1 - General\" SearchRange 5");
+            server.Expect("SearchRange = 5");
+            using var admin = new NetworkTests.Peer("--player", "4242", "--connect", "127.0.0.1:" + port);
+            using var plain = new NetworkTests.Peer("--connect", "127.0.0.1:" + port);
+            foreach (var client in new[] { admin, plain }) client.Send("config \"1 - General\" SearchRange 30", "chest c1 20 0 Wood 5");
+            Assert.Contains("unlocked, synced from the server", admin.Expect("Search range = 30:", "settings"));
+            Assert.Contains("chests: c1", admin.Expect("chests:", "chests"));
+            Assert.Contains("locked, synced from the server", plain.Expect("Search range = 5 (own 30)", "settings"));
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
