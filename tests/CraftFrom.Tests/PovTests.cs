@@ -47,6 +47,18 @@ public class PovTests
     }
 
     [Fact]
+    public void ACarvedRuneIsPaidFromANearbyVaultLedgerUntilItFallsShort()
+    {
+        using var session = Pov();
+        session.Run("runes v1 2 0 vault PT_RuneBlank 3 PT_AzuriteDust 7", "chest c1 -2 0 Stone 5", "place PT_RuneCarverTable t 1 1",
+            "node CraftFromChests on", "open t", "craft PT_CarvedRune");
+        Assert.Equal((1, 4), (session.Count("player", "PT_CarvedRune"), session.Count("c1", "Stone")));
+        Assert.Contains("ledger PT_AzuriteDust x7, PT_RuneBlank x1", session.Run("look v1"));
+        Assert.Contains("message Center: $msg_missingrequirement", session.Run("craft PT_CarvedRune"));
+        Assert.Contains("ledger PT_AzuriteDust x7, PT_RuneBlank x1", session.Run("look v1"));
+    }
+
+    [Fact]
     public void APovBuiltSmelterFeedsItselfFromItsChest()
     {
         using var session = Pov();
