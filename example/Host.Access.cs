@@ -2,6 +2,7 @@
 // mod's when it is loaded), a cart, chests in use, destroying, and the chests CraftFrom offers.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -36,18 +37,18 @@ public sealed partial class Host
         string prefab = mods.Contains("WardIsLove") ? "wil_ward" : mods.Contains("STUWard") ? "guard_stone_stu" : "guard_stone";
         if ((mode != null && prefab != "wil_ward") || (flags.Count > 0 && prefab == "guard_stone"))
             throw new ArgumentException(prefab == "guard_stone" ? "the game's ward has no mode or flags" : "STUWard's ward has no mode");
-        World.AccessPrefab(prefab);
         GameObject ward = World.Place(prefab, Float(args[1]), Float(args[2]), creator);
+        // The radius travels in the ward's ZDO, so the other host's copy covers the same ground.
+        ward.GetComponent<ZNetView>().GetZDO().Set(SharedRadius, Float(args[3]));
+        Radius(ward);
         if (ward.GetComponent<WardIsLove.Util.WardMonoscript>() is { } monoscript)
         {
-            monoscript.m_radius = Float(args[3]);
             monoscript.SetEnabled(true);
             monoscript.SetAccessMode(mode ?? 0);
             foreach ((string kind, bool on) in flags) monoscript.SetInteractOn(kind, on);
         }
         else
         {
-            ward.GetComponent<PrivateArea>().m_radius = Float(args[3]);
             ward.GetComponent<ZNetView>().InvokeRPC("SetEnabled", true);
             foreach ((string kind, bool on) in flags)
                 ward.GetComponent<STUWard.ManagedWard>().SetOpen(Enum.Parse<STUWard.RestrictionOption>(kind, true), on);
@@ -57,6 +58,23 @@ public sealed partial class Host
         Frames(1);
         Print($"ward {args[0]}: radius {args[3]}" + (prefab == "guard_stone" ? "" : $" ({(prefab == "wil_ward" ? "WardIsLove" : "STUWard")})"));
     }
+
+    private static readonly int SharedRadius = "example_radius".GetStableHashCode();
+
+    /// <summary>Gives a ward the radius in its ZDO; false for anything else.</summary>
+    private static bool Radius(GameObject ward)
+    {
+        float radius = ward && ward.GetComponent<ZNetView>() is { } view && view.IsValid() ? view.GetZDO().GetFloat(SharedRadius) : 0f;
+        if (radius <= 0f) return false;
+        if (ward.GetComponent<PrivateArea>() is { } area) area.m_radius = radius;
+        if (ward.GetComponent<WardIsLove.Util.WardMonoscript>() is { } monoscript) monoscript.m_radius = radius;
+        return true;
+    }
+
+    /// <summary>look NAME for a ward: its radius.</summary>
+    [Describer]
+    private string WardRadius(GameObject target) =>
+        Radius(target) ? "ward radius " + target.GetComponent<ZNetView>().GetZDO().GetFloat(SharedRadius).ToString(CultureInfo.InvariantCulture) : null;
 
     /// <summary>permit NAME ID: adds a player to a ward's permitted list.</summary>
     [Command("permit")]
@@ -80,7 +98,6 @@ public sealed partial class Host
     [Command("cart")]
     private void Cart(string[] args)
     {
-        World.AccessPrefab("Cart");
         Container container = World.Place("Cart", Float(args[1]), Float(args[2]), Player.GetPlayerID()).GetComponentInChildren<Container>();
         for (int i = 3; i + 1 < args.Length; i += 2) Fill(container.GetInventory(), args[i], Int(args[i + 1]));
         Named[args[0]] = container.gameObject;

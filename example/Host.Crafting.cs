@@ -35,17 +35,16 @@ public sealed partial class Host
     private void Chest(string[] args)
     {
         long creator = Player.GetPlayerID();
-        var privacy = Container.PrivacySetting.Public;
+        string prefab = "piece_chest_wood";
         var contents = new List<string>();
         for (int i = 3; i < args.Length; i++)
         {
             if (args[i] == "--by") creator = long.Parse(args[++i]);
-            else if (Enum.TryParse(args[i], true, out Container.PrivacySetting setting) && !char.IsDigit(args[i][0])) privacy = setting;
+            else if (args[i] is "private" or "public") prefab = args[i] == "private" ? "piece_chest_private" : "piece_chest_wood";
             else contents.Add(args[i]);
         }
-        GameObject chest = World.Place("piece_chest_wood", Float(args[1]), Float(args[2]), creator);
+        GameObject chest = World.Place(prefab, Float(args[1]), Float(args[2]), creator);
         Container container = chest.GetComponent<Container>();
-        container.m_privacy = privacy;
         for (int i = 0; i + 1 < contents.Count; i += 2) Fill(container.GetInventory(), contents[i], Int(contents[i + 1]));
         Named[args[0]] = chest;
         Frames(1);

@@ -34,8 +34,9 @@ public sealed partial class Host
     {
         if (!networked) return;
         foreach ((string name, GameObject go) in Named)
-            if (go && go.GetComponent<ZNetView>() is { } view && view.IsValid() && view.IsOwner() && view.GetZDO().GetString(SharedName) != name)
+            if (go && go.GetComponentInParent<ZNetView>() is { } view && view.IsValid() && view.IsOwner() && view.GetZDO().GetString(SharedName) != name)
                 view.GetZDO().Set(SharedName, name);
+        foreach (GameObject go in StubRuntime.All) Radius(go);
         double ahead = Time.time - clockStart - clock.Elapsed.TotalSeconds;
         if (ahead > 0) Thread.Sleep((int)(ahead * 1000));
     }
@@ -47,10 +48,15 @@ public sealed partial class Host
         else Thread.Sleep(5);
     }
 
-    /// <summary>An object another host named, found by the name in its ZDO.</summary>
+    /// <summary>
+    /// An object another host named, found by the name in its ZDO; a cart's name stands for its
+    /// container, a child of the cart.
+    /// </summary>
     private static GameObject FindShared(string name) =>
         StubRuntime.All.FirstOrDefault(go => go && go.GetComponent<ZNetView>() is { } view && view.IsValid()
-                                             && view.GetZDO().GetString(SharedName) == name);
+                                             && view.GetZDO().GetString(SharedName) == name) is { } found
+            ? found.GetComponentInChildren<Container>() is { } box ? box.gameObject : found
+            : null;
 
     /// <summary>peers: this peer and the connected ones, and which run CraftFrom.</summary>
     [Command("peers")]

@@ -69,6 +69,12 @@ public sealed partial class Host
     [Command("lock")]
     private void Lock(string[] args)
     {
+        if (args is not ["on" or "off"]) throw new System.ArgumentException("lock takes on or off");
+        if (!ZNet.instance.IsServer())
+        {
+            Print("lock: on a client only the server's lock counts");
+            return;
+        }
         Sync.Property("IsLocked").SetValue(args[0] == "on");
         Frames(1);
         Print("lock " + args[0]);

@@ -28,7 +28,6 @@ public sealed partial class Host
     private readonly TextWriter output;
     private readonly Dictionary<string, MethodInfo> commands = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<string> mods = new();
-    private int shownMessages;
 
     /// <summary>Objects the commands placed, by the name given on the line.</summary>
     public Dictionary<string, GameObject> Named { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -80,6 +79,7 @@ public sealed partial class Host
         if (mods.Contains("EpicLoot")) World.EpicLoot();
         if (mods.Contains("PathOfValheiman")) World.Pov();
         World.Plantings();
+        World.Access(mods.Contains("WardIsLove"), mods.Contains("STUWard"));
         // The player exists before connecting, so the server learns its id with the handshake.
         World.SpawnPlayer(player);
         StartNetwork(listen > 0 || connect != null);
@@ -169,14 +169,12 @@ public sealed partial class Host
 
     internal const string CraftFromId = "zenritor.CraftFrom";
 
-    /// <summary>New centre and corner messages since the last command.</summary>
+    /// <summary>New centre and corner messages since the last command, taken off the HUD.</summary>
     private void PrintMessages()
     {
         if (!MessageHud.instance) return;
-        List<string> messages = MessageHud.instance.m_messages;
-        if (shownMessages > messages.Count) shownMessages = 0;
-        foreach (string message in messages.Skip(shownMessages)) Print("message " + message);
-        shownMessages = messages.Count;
+        foreach (string message in MessageHud.instance.m_messages) Print("message " + message);
+        MessageHud.instance.m_messages.Clear();
     }
 
     internal void Frames(int count)

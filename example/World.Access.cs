@@ -1,22 +1,17 @@
 // The example host's world data for chest access: a guard stone, a cart with a container, and the
-// wards of the ward mods (added to the scene the first time a command needs them).
+// wards of the loaded ward mods, on every host, so each knows what the other places.
 using UnityEngine;
 
 namespace CraftFrom.Example;
 
 internal static partial class World
 {
-    internal static GameObject AccessPrefab(string name)
+    internal static void Access(bool wardIsLove, bool stuWard)
     {
-        if (ZNetScene.instance.GetPrefab(name) is { } found) return found;
-        return name switch
-        {
-            "guard_stone" => Piece(name, "$piece_guardstone", typeof(PrivateArea)),
-            "guard_stone_stu" => Piece(name, "$piece_guardstone", typeof(PrivateArea), typeof(STUWard.ManagedWard)),
-            "wil_ward" => Piece(name, "$piece_ward", typeof(WardIsLove.Util.WardMonoscript)),
-            "Cart" => Cart(),
-            _ => throw new System.ArgumentException("no prefab " + name),
-        };
+        Piece("guard_stone", "$piece_guardstone", typeof(PrivateArea));
+        if (stuWard) Piece("guard_stone_stu", "$piece_guardstone", typeof(PrivateArea), typeof(STUWard.ManagedWard));
+        if (wardIsLove) Piece("wil_ward", "$piece_ward", typeof(WardIsLove.Util.WardMonoscript));
+        Cart();
     }
 
     /// A cart whose container lives on a child and keeps its items in the cart's ZDO.

@@ -96,6 +96,10 @@ internal static partial class World
         workbench.m_name = "$piece_workbench";
         var chest = Piece("piece_chest_wood", "$piece_chest_wood", typeof(Container)).GetComponent<Container>();
         chest.m_name = "$piece_chest_wood";
+        // A private chest is a piece of its own, so every peer knows it is private.
+        var privateChest = Piece("piece_chest_private", "$piece_chest_private", typeof(Container)).GetComponent<Container>();
+        privateChest.m_name = "$piece_chest_private";
+        privateChest.m_privacy = Container.PrivacySetting.Private;
         // A workbench extension raises a nearby workbench's level, so upgrades (level 2+) can be made.
         Piece("piece_workbench_ext1", "$piece_workbench_ext1", typeof(StationExtension)).GetComponent<StationExtension>()
             .m_craftingStation = workbench;

@@ -440,7 +440,7 @@ public partial class BuildUiPieceButton : MonoBehaviour
     }
 }
 
-/// Centre and corner messages, kept in a list the host can print.
+/// Centre and corner messages, kept in a list until the host prints them.
 public partial class MessageHud : MonoBehaviour
 {
     public enum MessageType { TopLeft = 1, Center = 2 }
@@ -454,7 +454,6 @@ public partial class MessageHud : MonoBehaviour
     {
         string shown = Localization.instance.Localize(text) + (amount > 1 ? " x" + amount : "");
         m_messages.Add(type + ": " + shown);
-        if (m_messages.Count > 50) m_messages.RemoveAt(0);
     }
 }
 
