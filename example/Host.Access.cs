@@ -61,20 +61,20 @@ public sealed partial class Host
 
     private static readonly int SharedRadius = "example_radius".GetStableHashCode();
 
-    /// <summary>Gives a ward the radius in its ZDO; false for anything else.</summary>
-    private static bool Radius(GameObject ward)
+    /// <summary>Gives a ward the radius in its ZDO and returns it; 0 for anything else.</summary>
+    private static float Radius(GameObject ward)
     {
         float radius = ward && ward.GetComponent<ZNetView>() is { } view && view.IsValid() ? view.GetZDO().GetFloat(SharedRadius) : 0f;
-        if (radius <= 0f) return false;
+        if (radius <= 0f) return 0f;
         if (ward.GetComponent<PrivateArea>() is { } area) area.m_radius = radius;
         if (ward.GetComponent<WardIsLove.Util.WardMonoscript>() is { } monoscript) monoscript.m_radius = radius;
-        return true;
+        return radius;
     }
 
     /// <summary>look NAME for a ward: its radius.</summary>
     [Describer]
     private string WardRadius(GameObject target) =>
-        Radius(target) ? "ward radius " + target.GetComponent<ZNetView>().GetZDO().GetFloat(SharedRadius).ToString(CultureInfo.InvariantCulture) : null;
+        Radius(target) is > 0f and var radius ? "ward radius " + radius.ToString(CultureInfo.InvariantCulture) : null;
 
     /// <summary>permit NAME ID: adds a player to a ward's permitted list.</summary>
     [Command("permit")]
