@@ -265,8 +265,8 @@ namespace CraftFrom
                     int available = BuildingPlanner.Count(player, req, selected);
                     var label = Labels.GetValue(elementRoot, FindLabel);
                     label.SetText("{0}/{1}", available, needed);
-                    // Compare against the all-pieces batch CanBuild uses.
-                    var batch = BuildingPlanner.Required(selected, req, null) * craftMultiplier;
+                    // Compare against the effective batch CanBuild uses.
+                    var batch = BuildingPlanner.Required(selected, req, PathOfValheiman.BuildCosts(player, selected)) * craftMultiplier;
                     // Blinks red when short. The sine is positive half the time, giving a period
                     // of about 0.63s.
                     label.color = available < batch && Mathf.Sin(Time.time * 10f) > 0f ? Color.red : Color.white;

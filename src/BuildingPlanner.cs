@@ -176,7 +176,7 @@ namespace CraftFrom
         internal static bool CanBuild(Player player, Piece piece)
         {
             if (!player) return false;
-            var costs = GetCosts(piece);
+            var costs = GetCosts(piece, PathOfValheiman.BuildCosts(player, piece));
             if (costs == null || !costs.Valid) return false;
             using (ChestAuthority.ReadOnlyQuery())
             {

@@ -842,6 +842,15 @@ internal static class ChestAuthority
         // so Ready and HasTransactionAuthority pass only inside it.
         pending = null;
         if (success) executing = attempt;
+        // A failed remote claim whose target was not handed to this peer can never be proven, so
+        // it stops holding the target.
+        else foreach (KeyValuePair<ZDOID, Claim> item in attempt.Claims)
+            if (item.Value.Remote && (State(item.Value.Target) is not { } zdo || !zdo.IsOwner() || zdo.OwnerRevision != item.Value.Generation + 1)
+                && Unverified.TryGetValue(item.Key, out List<Attempt> proofs) && proofs.Remove(attempt))
+            {
+                if (proofs.Count == 0) Unverified.Remove(item.Key);
+                if (item.Value.Target is Container) ChestCatalog.Invalidate();
+            }
         try { attempt.Finished(success); }
         finally { executing = null; attempt.Finished = null; attempt.Player = null; attempt.Machine = null; attempt.RepairAnvil = null; }
     }

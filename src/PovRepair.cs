@@ -42,8 +42,8 @@ namespace CraftFrom
             price = PathOfValheiman.Bind<Func<int>>(Unique, "get_Cost");
             shortage = PathOfValheiman.Bind<Func<int, string>>(Unique, "Short");
             auto = AccessTools.DeclaredField(CraftFrom.PathOfValheiman.Type(Unique), "Auto");
-            // Begin and Selected read Auto as a bool through reflection, so a missing field or a
-            // field of another type stops installation here.
+            // Begin, Selected, Direct, Stock and Pay read Auto as a bool through reflection, so a
+            // missing field or a field of another type stops installation here.
             if (auto?.FieldType != typeof(bool)) throw new MissingFieldException(Unique, "Auto");
             stationRepair = AccessTools.DeclaredMethod(typeof(InventoryGui), "RepairOneItem");
             PathOfValheiman.RequireLive(stationRepair, AccessTools.DeclaredMethod(CraftFrom.PathOfValheiman.Type(Unique + "+One"), "Postfix"));
@@ -88,7 +88,7 @@ namespace CraftFrom
         }
         private static bool Stock(Player __0, Container __1, ref int __result)
         {
-            if (!PathOfValheiman.Active || !__0 || __0 != Player.m_localPlayer) return true;
+            if (!PathOfValheiman.Active || !__0 || __0 != Player.m_localPlayer || (bool)auto.GetValue(null)) return true;
             using (ChestAuthority.ReadOnlyQuery())
                 Plan(__0, __1, 0, out __result);
             // While a paid repair runs, the dust already taken is added back, so the repair's own
@@ -99,7 +99,7 @@ namespace CraftFrom
         }
         private static bool Pay(Player __0, Container __1, ref string __2, ref bool __result)
         {
-            if (!PathOfValheiman.Active || __0 != Player.m_localPlayer || !__0 || __0.NoCostCheat() || price() == 0) return true;
+            if (!PathOfValheiman.Active || __0 != Player.m_localPlayer || !__0 || __0.NoCostCheat() || price() == 0 || (bool)auto.GetValue(null)) return true;
             var r = active;
             // Payment succeeds only once per receipt, and only for the same player and anvil at an
             // unchanged price.
@@ -185,7 +185,7 @@ namespace CraftFrom
         private static bool Direct(Container __0, ItemDrop.ItemData __1, ref string __2, ref bool __result)
         {
             var p = Player.m_localPlayer;
-            if (!PathOfValheiman.Active || !p || p.NoCostCheat() || price() == 0 || !worn(__1)) return true;
+            if (!PathOfValheiman.Active || !p || p.NoCostCheat() || price() == 0 || !worn(__1) || (bool)auto.GetValue(null)) return true;
             // This is the reentrant call made from Begin after payment, so the real repair runs.
             if (active != null && !active.Used && active.Anvil == __0 && active.Target == __1) return true;
             // Any early return below reports failure with the shortage message.

@@ -157,6 +157,9 @@ public class NetworkTests
             Assert.Contains("inventory: Wood x2", client.Expect("$msg_missingrequirement", "inv"));
             Assert.Contains("owned by", client.Expect("c1: contents: Wood x20", "look c1"));
             Assert.Contains("owned here", server.Expect("c1: contents: Wood x20", "look c1"));
+            // Once the client owns the chest by opening it, the refused claim no longer holds it back.
+            client.Send("lag off", "wait 1", "open-chest c1", "wait 1", "close-chest c1", "wait 1", "craft Club");
+            client.Expect("c1: contents: Wood x12", "look c1");
         }
     }
 

@@ -32,6 +32,10 @@ public class PovTests
     public void BuildingNodeHalvesAPieceCost()
     {
         using var session = Pov();
+        // Paid from a chest beyond PoV's own reach, the halved cost is what the chest must cover.
+        session.Run("know Wood", "node ChestsBuilding on", "chest c1 12 0 Wood 5");
+        Assert.Contains("placed wood_wall", session.Run("node BuildingEconomy on", "build wood_wall 1 0"));
+        Assert.Equal(0, session.Count("c1", "Wood"));
         session.Run("give Wood 20", "node BuildingEconomy on");
         Assert.Contains("placed wood_wall", session.Run("build wood_wall 3 0"));
         Assert.Equal(15, session.Count("player", "Wood"));
@@ -94,6 +98,11 @@ public class PovTests
         // A shattered item is mended only at an anvil: the table's repair fails and the dust goes back.
         Assert.Contains("message Center: $msg_cantrepair", session.Run("repair PT_UniqueBlade 0"));
         Assert.Equal(20, session.Count("d1", "PT_AzuriteDust"));
+        // With PoV's own Auto repair on, PoV repairs it from the inventory and the chest is left alone.
+        PassiveTree.Loot.UniqueRepair.Auto = true;
+        try { Assert.Contains("PT_UniqueBlade durability 100/100", session.Run("give PT_AzuriteDust 10", "repair PT_UniqueBlade 20")); }
+        finally { PassiveTree.Loot.UniqueRepair.Auto = false; }
+        Assert.Equal((0, 20), (session.Count("player", "PT_AzuriteDust"), session.Count("d1", "PT_AzuriteDust")));
     }
 
     [Fact]
