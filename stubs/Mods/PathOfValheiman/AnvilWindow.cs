@@ -1,5 +1,5 @@
 // Stand-in for Path of Valheiman's runic anvil window (the mod is not available here); written from CraftFrom's
-// callers (src/Pov.Runes.cs, src/PovRepair.cs).
+// callers (src/PovRunes.cs, src/PovRepair.cs).
 namespace PassiveTree.UI;
 
 public static class RunicAnvilWindow

@@ -1,5 +1,5 @@
 // Stand-in for the Path of Valheiman mod (the mod is not available here); written from CraftFrom's callers
-// (src/PathOfValheiman.cs, src/Pov.Runes.cs, src/PovStations.cs, src/PovRepair.cs).
+// (src/PathOfValheiman.cs, src/PovRunes.cs, src/PovStations.cs, src/PovRepair.cs).
 // Skill nodes are bits in the player's ZDO. PoV's own hooks on the game methods count nearby chests
 // when a node allows it, double a cauldron craft, lower building costs and keep the player's
 // crafting and building progress; runic anvils and rune vaults keep ledgers in ZDO strings.

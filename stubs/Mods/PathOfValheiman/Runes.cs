@@ -1,5 +1,5 @@
 // Stand-in for Path of Valheiman's rune vaults and rune ledgers (the mod is not available here); written from
-// CraftFrom's callers (src/Pov.Runes.cs).
+// CraftFrom's callers (src/PovRunes.cs).
 // A ledger is a ZDO string of "prefab=amount" rows; a store reads it, hands out a copy and commits a
 // changed copy only while the string is still the one the caller read.
 using System.Collections;

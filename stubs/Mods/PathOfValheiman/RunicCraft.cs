@@ -1,5 +1,5 @@
 // Stand-in for Path of Valheiman's runic anvil (the mod is not available here); written from CraftFrom's callers
-// (src/Pov.Runes.cs, src/PovRepair.cs). Its store keeps the anvil's dust ledger in ZDO string "pt.anvil.stock.v1".
+// (src/PovRunes.cs, src/PovRepair.cs). Its store keeps the anvil's dust ledger in ZDO string "pt.anvil.stock.v1".
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
