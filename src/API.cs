@@ -72,7 +72,7 @@ public static class API
             || requirementIndex < 0 || requirementIndex >= recipe.m_resources.Length
             || !recipe.m_resources[requirementIndex]?.m_resItem
             || player.NoCostCheat()
-            || ZoneSystem.instance.GetGlobalKey((GlobalKeys)25)
+            || ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost)
             || !PathOfValheiman.CanManage
             || !PathOfValheiman.NormalCraft(recipe, upgrade))
         {

@@ -253,10 +253,10 @@ namespace CraftFrom
         private static class AccessCreatorPatch
         {
             /// <summary>
-            /// Priority 800 makes this postfix run before lower-priority postfixes on GetCreator,
+            /// Priority.First (800) makes this postfix run before lower-priority postfixes on GetCreator,
             /// so they see the replaced value.
             /// </summary>
-            [HarmonyPriority(800)]
+            [HarmonyPriority(Priority.First)]
             private static void Postfix(Piece __instance, ref long __result)
             {
                 if (creatorReadDepth > 0) __result = CurrentCreator(__instance);

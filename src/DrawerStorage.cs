@@ -86,11 +86,11 @@ namespace CraftFrom
                 // pending.
                 foreach (string name in new[] { "RPC_ForceRemove", "RPC_WithdrawItem_Request", "RPC_ApplyOptions", "Repeat" })
                     patches.Patch(AccessTools.DeclaredMethod(type, name) ?? throw new MissingMethodException(type.FullName, name),
-                        prefix: new HarmonyMethod(typeof(DrawerStorage), nameof(MayWrite)) { priority = 800 });
+                        prefix: new HarmonyMethod(typeof(DrawerStorage), nameof(MayWrite)) { priority = Priority.First });
                 patches.Patch(CarriedContainers.Required(type, "RPC_AddItem", typeof(long), typeof(string), typeof(int), typeof(int)),
-                    prefix: new HarmonyMethod(typeof(DrawerStorage), nameof(Deposit)) { priority = 800 });
+                    prefix: new HarmonyMethod(typeof(DrawerStorage), nameof(Deposit)) { priority = Priority.First });
                 foreach (string name in new[] { "Interact", "UseItem" })
-                    patches.Patch(AccessTools.DeclaredMethod(type, name), new HarmonyMethod(typeof(DrawerStorage), nameof(Interact)) { priority = 800 });
+                    patches.Patch(AccessTools.DeclaredMethod(type, name), new HarmonyMethod(typeof(DrawerStorage), nameof(Interact)) { priority = Priority.First });
                 patches.Patch(CarriedContainers.Required(typeof(ZNetView), "HandleRoutedRPC", typeof(ZRoutedRpc.RoutedRPCData)),
                     new HarmonyMethod(typeof(DrawerStorage), nameof(Envelope)), finalizer: new HarmonyMethod(typeof(DrawerStorage), nameof(EndEnvelope)));
                 patches.Patch(AccessTools.DeclaredMethod(type, "OnDestroy"), prefix: new HarmonyMethod(typeof(DrawerStorage), nameof(Destroyed)));

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace CraftFrom;
 
-[BepInPlugin(Id, ModName, "1.0.0")]
+[BepInPlugin(Id, ModName, PluginVersion)]
 [BepInDependency("treextr.pathofvalheiman", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInIncompatibility("Azumatt.AzuCraftyBoxes")]
 [BepInIncompatibility("aedenthorn.CraftFromContainers")]
@@ -29,7 +29,7 @@ internal sealed class Plugin : BaseUnityPlugin
     private static readonly ConfigSync Sync = new(Id)
     {
         DisplayName = ModName,
-        CurrentVersion = "1.0.0",
+        CurrentVersion = PluginVersion,
         IsLocked = true
     };
     private static SyncedConfigEntry<float> syncedRange = null!;
@@ -202,7 +202,7 @@ internal sealed class Plugin : BaseUnityPlugin
             Logger.LogError($"Could not install crafting patches. {failure}");
             return;
         }
-        collectionPatches = new Harmony("zenritor.CraftFrom.Collection");
+        collectionPatches = new Harmony(CollectionPatchOwner);
         try
         {
             collectionPatches.CreateClassProcessor(typeof(CookingSlotIdentity)).Patch();

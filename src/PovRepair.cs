@@ -28,9 +28,9 @@ namespace CraftFrom
         private static Receipt active;
         internal static void Install(Harmony h)
         {
-            // All hooks are prefixes at priority 800. Returning false skips the hooked method, and
+            // All hooks are prefixes at Priority.First. Returning false skips the hooked method, and
             // returning true lets it run unchanged.
-            void Hook(MethodInfo target, string name) => h.Patch(target, new HarmonyMethod(typeof(PovRepair), name) { priority = 800 });
+            void Hook(MethodInfo target, string name) => h.Patch(target, new HarmonyMethod(typeof(PovRepair), name) { priority = Priority.First });
             if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("zenritor.RepairRequiresMaterials", out var rrm) &&
                     rrm.Instance.GetType().Assembly.GetType("RepairRequiresMaterials.CraftFromRepairIntegration")
                         ?.GetMethod("HandlesRepairButton", new Type[] { typeof(Player) }) is MethodInfo rrmLedger &&

@@ -121,7 +121,7 @@ namespace CraftFrom
       var own = prefix ? info?.Prefixes : info?.Transpilers;
       // Exactly one matching patch owned by this plugin is required; none or a duplicate disables
       // the station type.
-      if (method == null || own == null || own.Count(p => p.owner == "zenritor.CraftFrom" && p.PatchMethod == method) != 1)
+      if (method == null || own == null || own.Count(p => p.owner == Plugin.Id && p.PatchMethod == method) != 1)
         throw new NotSupportedException("Required CraftFrom production hook is missing: " + name);
       return info;
     }
