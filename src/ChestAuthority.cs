@@ -277,12 +277,12 @@ internal static class ChestAuthority
         return scope > 0f && (chest.transform.position - Player.m_localPlayer.transform.position).sqrMagnitude <= scope * scope;
     }
 
-    internal static bool CanQuery(Component station)
+    internal static bool CanQuery(Component target)
     {
-        if (station is Container chest) return CanQuery(chest);
-        ZDO zdo = State(station);
+        if (target is Container chest) return CanQuery(chest);
+        ZDO zdo = State(target);
         Player local = Player.m_localPlayer;
-        return zdo != null && local && CanUse(station, local.transform.position, local.GetPlayerID(), zdo.GetOwner());
+        return zdo != null && local && CanUse(target, local.transform.position, local.GetPlayerID(), zdo.GetOwner());
     }
 
     private static bool CanUse(Component target, Vector3 position, long playerId, long source, Container repairAnvil = null)
@@ -298,7 +298,7 @@ internal static class ChestAuthority
                 if (runeScope == 0f && chest == repairAnvil && source == ZNet.GetUID() && PovRunes.IsAnvil(chest)) runeScope = 5f;
                 return PovRunes.Access(chest, position, playerId, runeScope);
             }
-            // Protected sources ignore the configured range and use a fixed 5 units.
+            // Protected destinations ignore the configured range and use a fixed 5 units.
             if (MaterialPolicies.IsProtected(chest.gameObject))
                 return Participates(source) && ChestCatalog.CanUse(chest, position, playerId, 5f)
                     && MaterialPolicies.DestinationAllowed(chest, playerId);
@@ -378,9 +378,8 @@ internal static class ChestAuthority
             if (pending != attempt) return;
             Claim claim = entry.Value;
             if (!claim.Remote) continue;
-            long from = ZNet.GetUID();
             Container resourceTarget = claim.Target as Container;
-            Send(from, claim.Owner, new Transfer
+            Send(ZNet.GetUID(), claim.Owner, new Transfer
             {
                 Nonce = attempt.Nonce, Character = attempt.Character, Chest = entry.Key, Generation = claim.Generation,
                 Expiry = expiry, FeedOperator = attempt.Feeding && Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0L,
@@ -449,12 +448,12 @@ internal static class ChestAuthority
                 ZDO chest = ZDOMan.instance.GetZDO(transfer.Chest);
                 GameObject prefab = chest != null && ZNetScene.instance ? ZNetScene.instance.GetPrefab(chest.GetPrefab()) : null;
                 Component targetComponent = ResolveTarget(prefab);
-                bool materialSource = targetComponent is Container && MaterialPolicies.IsProtected(prefab);
-                bool validRole = ValidRequestRole(transfer.DataRevision, targetComponent, materialSource);
-                // Protected sources use a fixed 5 unit range and stations StationRange; any other
+                bool protectedDestination = targetComponent is Container && MaterialPolicies.IsProtected(prefab);
+                bool validRole = ValidRequestRole(transfer.DataRevision, targetComponent, protectedDestination);
+                // Protected destinations use a fixed 5 unit range and stations StationRange; any other
                 // target gets 0, which forces a denial.
                 float limit = DrawerStorage.IsDrawer(targetComponent) ? LimitFor(to)
-                    : targetComponent is Container ? (materialSource ? 5f : LimitFor(to))
+                    : targetComponent is Container ? (protectedDestination ? 5f : LimitFor(to))
                     : IsStation(targetComponent) ? StationRange : 0f;
                 if ((feedRequest && (transfer.FeedOperator == 0L || !PovStations.NetworkFeed(character, from, chest))) || !validRole
                     || character == null || chest == null || limit <= 0f
@@ -590,11 +589,11 @@ internal static class ChestAuthority
 
     internal static bool Ready(Container chest) => Ready((Component)chest);
     internal static bool HasTransactionAuthority(Container chest) => HasTransactionAuthority((Component)chest);
-    internal static bool HasTransactionAuthority(Component chest)
+    internal static bool HasTransactionAuthority(Component target)
     {
-        ZDO zdo = State(chest);
+        ZDO zdo = State(target);
         return zdo != null && zdo.IsOwner() && executing != null && executing.Claims.TryGetValue(zdo.m_uid, out Claim claim)
-               && claim.Target == chest && claim.StateOf(zdo) == Replication.Ready;
+               && claim.Target == target && claim.StateOf(zdo) == Replication.Ready;
     }
     internal static void Persist(Container chest)
     {
@@ -709,9 +708,9 @@ internal static class ChestAuthority
                 ZNetView instance = ZNetScene.instance ? ZNetScene.instance.FindInstance(state) : null;
                 if (instance)
                 {
-                    Container locallyWatched = instance.GetComponent<Container>();
-                    claim.Target = locallyWatched;
-                    if (!locallyWatched || !Refresh(locallyWatched, true)) return false;
+                    Container chest = instance.GetComponent<Container>();
+                    claim.Target = chest;
+                    if (!chest || !Refresh(chest, true)) return false;
                 }
                 current.Clear(); state.Serialize(current);
                 // Serialize again after the reload to confirm that ownership and data did not
@@ -747,7 +746,7 @@ internal static class ChestAuthority
         if (zdo == null || !Unverified.ContainsKey(zdo.m_uid)) return;
         Component target = ResolveTarget(__instance.gameObject);
         if ((IsStation(target) || DrawerStorage.IsDrawer(target)
-             || target is Container port && (MaterialPolicies.IsProtected(port.gameObject) || PovRunes.Special(port))) && RequiresProof(target)) __result = false;
+             || target is Container chest && (MaterialPolicies.IsProtected(chest.gameObject) || PovRunes.Special(chest))) && RequiresProof(target)) __result = false;
     }
 
     // Read-only queries never verify. Otherwise an unverified replica becomes
@@ -821,7 +820,7 @@ internal static class ChestAuthority
 
     private static bool ValidRequestRole(uint role, Component target, bool protectedDestination)
     {
-        if (target is not Container port || !PovRunes.Special(port))
+        if (target is not Container chest || !PovRunes.Special(chest))
             return role == MachineFeed ? PovStations.FeedInstalled && target is Container && !protectedDestination
                 : role == BulkCookingRemoval ? target is CookingStation && Plugin.CollectionPatchesReady
                 : role == 3u ? DrawerStorage.IsDrawer(target)

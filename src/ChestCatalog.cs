@@ -189,10 +189,10 @@ namespace CraftFrom
             creatorReadDepth++;
             try
             {
-                bool? owner = WardAccess.Check(point, playerId, target);
-                // Only an explicit false from the owner check denies access here. A null result
+                bool? wardIsLove = WardAccess.Check(point, playerId, target);
+                // Only an explicit false from the WardIsLove check denies access here. A null result
                 // continues to the other checks.
-                if (owner == false) return false;
+                if (wardIsLove == false) return false;
                 bool? managed = WardAccess.ManagedStorage(target, point, playerId);
                 if (managed.HasValue)
                 {

@@ -22,19 +22,19 @@ internal readonly struct PayloadDigest : IEquatable<PayloadDigest>
     {
         // The game's serializer knows the storage format, version gates and
         // every stack field. Do not reimplement that layout in a second place.
-        ZPackage values = new();
-        state.Serialize(values);
-        return Of(values.GetArray());
+        ZPackage pkg = new();
+        state.Serialize(pkg);
+        return Of(pkg.GetArray());
     }
 
-    internal static PayloadDigest Of(byte[] values)
+    internal static PayloadDigest Of(byte[] payload)
     {
         using SHA256 hash = SHA256.Create();
-        byte[] value = hash.ComputeHash(values);
+        byte[] digest = hash.ComputeHash(payload);
         // The 32-byte SHA-256 hash is split into four 8-byte parts in the platform's byte order.
         // Write and Read must keep the order a, b, c, d.
-        return new(BitConverter.ToInt64(value, 0), BitConverter.ToInt64(value, 8),
-                   BitConverter.ToInt64(value, 16), BitConverter.ToInt64(value, 24));
+        return new(BitConverter.ToInt64(digest, 0), BitConverter.ToInt64(digest, 8),
+                   BitConverter.ToInt64(digest, 16), BitConverter.ToInt64(digest, 24));
     }
 
     internal void Write(ZPackage packet)
