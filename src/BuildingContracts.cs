@@ -145,11 +145,11 @@ namespace CraftFrom
                 if (verifiedGraph == null || graph.Count != verifiedGraph.Count || graph.Where((entry, index) => !entry.Same(verifiedGraph[index])).Any())
                 {
                     CheckInstructions();
-                    var target = RequiredPatches.Single(p => p.Target == Requirements && p.Kind == Kind.Prefix).Method;
+                    var guard = RequiredPatches.Single(p => p.Target == Requirements && p.Kind == Kind.Prefix).Method;
                     // Requirements is already known to be patched here. The depth-guard prefix
                     // must sort first so requirementsDepth is raised before any other prefix can
                     // call back into HaveRequirements.
-                    if (PatchProcessor.GetSortedPatchMethods(Requirements, Harmony.GetPatchInfo(Requirements).Prefixes.ToArray()).FirstOrDefault() != target)
+                    if (PatchProcessor.GetSortedPatchMethods(Requirements, Harmony.GetPatchInfo(Requirements).Prefixes.ToArray()).FirstOrDefault() != guard)
                         throw new NotSupportedException("The material-query depth guard must run before other requirements prefixes.");
                     // Stored only after every check passes, so a failure is fully rechecked next
                     // time.
@@ -195,7 +195,7 @@ namespace CraftFrom
         /// </summary>
         private static void CheckInstructions()
         {
-            MethodInfo Helper(Type type, string name) { return AccessTools.DeclaredMethod(type, name); }
+            MethodInfo Find(Type type, string name) { return AccessTools.DeclaredMethod(type, name); }
             void Exactly(List<CodeInstruction> code, MethodInfo method, int count)
             {
                 if (method == null || code.Count(i => i.Calls(method)) != count)
@@ -203,25 +203,25 @@ namespace CraftFrom
             }
 
             var placement = PatchProcessor.GetCurrentInstructions(Update);
-            var query = Helper(typeof(BuildingDisplay), "CheckForPlacement");
-            var build = Helper(typeof(BuildingExecution), "TryBuild");
-            var consume = Helper(typeof(BuildingExecution), "Consume");
+            var query = Find(typeof(BuildingDisplay), "CheckForPlacement");
+            var build = Find(typeof(BuildingExecution), "TryBuild");
+            var consume = Find(typeof(BuildingExecution), "Consume");
             Exactly(placement, query, 1); Exactly(placement, build, 1); Exactly(placement, consume, 1);
             // The native TryPlacePiece and ConsumeResources calls must be fully replaced in
             // placement.
-            Exactly(placement, TryPlace, 0); Exactly(placement, Helper(typeof(Player), "ConsumeResources"), 0);
+            Exactly(placement, TryPlace, 0); Exactly(placement, Find(typeof(Player), "ConsumeResources"), 0);
             var q = placement.FindIndex(i => i.Calls(query)); var b = placement.FindIndex(i => i.Calls(build)); var c = placement.FindIndex(i => i.Calls(consume));
             // Consume must come after TryBuild. IsPlacementQuery decides whether the query call at
             // q guards build.
             if (!BuildingExecution.IsPlacementQuery(placement, q, build) || c <= b)
                 throw new NotSupportedException("The scoped material query no longer directly guards its paid placement.");
             var available = PatchProcessor.GetCurrentInstructions(AvailablePieces);
-            Exactly(available, Helper(typeof(BuildingExecution), "RefreshAfterInventoryChange"), 1);
-            Exactly(available, Helper(typeof(Player), "SetupPlacementGhost"), 0);
+            Exactly(available, Find(typeof(BuildingExecution), "RefreshAfterInventoryChange"), 1);
+            Exactly(available, Find(typeof(Player), "SetupPlacementGhost"), 0);
             var instructions = PatchProcessor.GetCurrentInstructions(Place);
             if (BuildingInfinityHammer.HasUnwrappedPrefabCallback(instructions))
                 throw new NotSupportedException("The active Infinity Hammer prefab callback is unavailable to CraftFrom's initialization cleanup adapter.");
-            var receipt = Helper(typeof(BuildingExecution), "RecordCreation");
+            var receipt = Find(typeof(BuildingExecution), "RecordCreation");
             Exactly(instructions, receipt, 1);
             var creation = instructions.FindIndex(BuildingExecution.IsPieceInstantiation);
             var recorded = instructions.FindIndex(i => i.Calls(receipt));
@@ -231,10 +231,10 @@ namespace CraftFrom
             if (creation < 0 || instructions.FindIndex(creation + 1, BuildingExecution.IsPieceInstantiation) >= 0 || recorded <= creation || finalized <= recorded)
                 throw new NotSupportedException("The creation receipt no longer precedes native creator/effect callbacks.");
             var attempt = PatchProcessor.GetCurrentInstructions(TryPlace);
-            Exactly(attempt, Helper(typeof(BuildingExecution), "IncludeCheated"), 1);
+            Exactly(attempt, Find(typeof(BuildingExecution), "IncludeCheated"), 1);
             Exactly(attempt, Place, 1);
             var requirements = PatchProcessor.GetCurrentInstructions(Requirements);
-            var count = Helper(typeof(BuildingDisplay), "CountForBuilding");
+            var count = Find(typeof(BuildingDisplay), "CountForBuilding");
             Exactly(requirements, count, 1);
         }
 

@@ -436,7 +436,7 @@ internal static class BuildingExecution
         MethodInfo wrapper = AccessTools.DeclaredMethod(typeof(BuildingExecution), "InfinityPrefab");
         foreach (CodeInstruction instruction in instructions)
         {
-            bool mutable = false, prefab = false;
+            bool guarded = false, prefab = false;
             if (instruction.operand is MethodInfo method && instruction.Calls(method))
             {
                 wrappedSeen |= method == wrapper;
@@ -446,16 +446,16 @@ internal static class BuildingExecution
                 {
                     rawSeen = true;
                     prefab = true;
-                    mutable = BuildingInfinityHammer.IsPrefabCallback(method)
+                    guarded = BuildingInfinityHammer.IsPrefabCallback(method)
                         && BuildingInfinityHammer.TryBindPrefabCallback(method);
-                    failed |= !mutable;
+                    failed |= !guarded;
                 }
                 else if (method.DeclaringType?.FullName == "InfinityHammer.Placing"
                     && method.Name == "Postprocess" && method.IsStatic
                     && method.ReturnType == typeof(void) && method.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(GameObject) }))
-                    mutable = true;
+                    guarded = true;
             }
-            if (mutable)
+            if (guarded)
             {
                 // The guard takes over the instruction's labels and blocks.
                 var guard = new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(typeof(BuildingExecution), "RequireOrdinarySelection"));
@@ -577,12 +577,12 @@ internal static class BuildingExecution
     {
         bool forceInit = ZNetView.m_forceDisableInit, forceTerrain = TerrainOp.m_forceDisableTerrainOps;
         Piece selected = player.GetSelectedPiece();
-        TerrainModifier triggers = selected ? selected.GetComponentInChildren<TerrainModifier>() : null;
-        bool triggerEnabled = triggers && triggers.enabled;
+        TerrainModifier modifier = selected ? selected.GetComponentInChildren<TerrainModifier>() : null;
+        bool modifierEnabled = modifier && modifier.enabled;
         try { SetupGhost(player); }
         catch (Exception exception)
         { if (Ghost(player)) UnityEngine.Object.Destroy(Ghost(player)); Ghost(player) = null; Plugin.Log.LogWarning("Building preview refresh failed: " + exception.GetBaseException().Message); }
-        finally { ZNetView.m_forceDisableInit = forceInit; TerrainOp.m_forceDisableTerrainOps = forceTerrain; if (triggers) triggers.enabled = triggerEnabled; }
+        finally { ZNetView.m_forceDisableInit = forceInit; TerrainOp.m_forceDisableTerrainOps = forceTerrain; if (modifier) modifier.enabled = modifierEnabled; }
     }
 
     // Native placement during an execution must target the validated request,

@@ -18,7 +18,7 @@ namespace CraftFrom
         private static Player displayPlayer;
         private static Inventory displayInventory;
         private static long displayRevision = -1;
-        private static int displayWorld;
+        private static int displayWorldLevel;
         private static float refreshAt;
         /// <summary>
         /// Counts are long so that summing many stacks cannot overflow.
@@ -138,7 +138,7 @@ namespace CraftFrom
             // Rebuilt when the player, inventory, chest revision or world level changes, or once
             // 0.2 seconds have passed.
             if (ReferenceEquals(displayPlayer, player) && ReferenceEquals(displayInventory, inventory) &&
-                displayRevision == ChestCatalog.Revision && displayWorld == Game.m_worldLevel &&
+                displayRevision == ChestCatalog.Revision && displayWorldLevel == Game.m_worldLevel &&
                 Time.unscaledTime < refreshAt)
                 return;
             DisplayStock.Clear();
@@ -162,7 +162,7 @@ namespace CraftFrom
                 }
             }
             displayPlayer = player; displayInventory = inventory; displayRevision = ChestCatalog.Revision;
-            displayWorld = Game.m_worldLevel; refreshAt = Time.unscaledTime + 0.2f;
+            displayWorldLevel = Game.m_worldLevel; refreshAt = Time.unscaledTime + 0.2f;
         }
 
         // Chest stock counts only when chests are allowed and the material is

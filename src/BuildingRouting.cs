@@ -67,9 +67,8 @@ namespace CraftFrom {
                 // A shared-planting batch already running for this player owns the whole
                 // placement.
                 if (current != null && pendingPlayer.GetValue(current) == (object)player) return true;
-                float ignored;
                 // Groundwork can recognize plantings that carry neither component.
-                planned |= planting(piece, out ignored);
+                planned |= planting(piece, out _);
                 if (blocked(piece) || povOwns(player, piece)) return true;
                 if (planned && (bool)placing.GetValue(null)) return true;
                 if (!planned) return false;
@@ -120,10 +119,9 @@ namespace CraftFrom {
             // Delegated casts _placingBatch to bool and compares the batch's Player by reference,
             // so both types must match.
             if (pending == null || placing?.FieldType != typeof(bool) || pendingPlayer?.FieldType != typeof(Player)) throw new MissingFieldException("Groundwork planting operation context changed.");
-            const BindingFlags patches = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly;
             Type compat = source.GetType("Groundwork.CraftFromCompatSystem", true);
-            requirementsPatch = compat.GetMethod("RequirementsTranspiler", patches);
-            creationPatch = compat.GetMethod("PlacePieceTranspiler", patches);
+            requirementsPatch = compat.GetMethod("RequirementsTranspiler", statics);
+            creationPatch = compat.GetMethod("PlacePieceTranspiler", statics);
             interceptPatch = Target("Groundwork.PlayerTryPlacePieceGroundworkPatch", "Prefix", typeof(bool), new[] { typeof(Player), typeof(Piece), typeof(bool).MakeByRefType() });
             if (requirementsPatch == null || creationPatch == null) throw new MissingMethodException("Groundwork planting payment hooks changed.");
             assembly = source;

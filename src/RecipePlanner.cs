@@ -83,7 +83,7 @@ namespace CraftFrom
         private static readonly Dictionary<(Recipe Recipe, int Quality, int Multiplier, bool Upgrader, ItemDrop.ItemData Excluded, bool World), Quote> DisplayPlans =
             new Dictionary<(Recipe, int, int, bool, ItemDrop.ItemData, bool), Quote>();
         private static long displayRevision, displayOrderingRevision;
-        private static int displayWorld;
+        private static int displayWorldLevel;
         internal static void Reset() { personal = null; display = null; displayPlayer = null; displayExcluded = null; DisplayPlans.Clear(); }
 
         private static Supply Read(Player player, IReadOnlyList<Container> chests, ItemDrop.ItemData excluded, bool world)
@@ -115,7 +115,7 @@ namespace CraftFrom
                 // nearby station supply cached.
                 if (display == null || displayPlayer != player || displayExcluded != excluded ||
                     displayRevision != ChestCatalog.Revision || displayOrderingRevision != ChestCatalog.OrderingRevision ||
-                    displayWorld != Game.m_worldLevel ||
+                    displayWorldLevel != Game.m_worldLevel ||
                     displayStation != player.GetCurrentCraftingStation() || PovRunes.AtTable(player) && Time.unscaledTime >= refreshRunes)
                 {
                     display = Read(player, chests, excluded, true); personal = null;
@@ -123,7 +123,7 @@ namespace CraftFrom
                     displayStation = player.GetCurrentCraftingStation();
                     displayRevision = ChestCatalog.Revision;
                     displayOrderingRevision = ChestCatalog.OrderingRevision;
-                    displayWorld = Game.m_worldLevel;
+                    displayWorldLevel = Game.m_worldLevel;
                     displayPlayer = player;
                     displayExcluded = excluded;
                     DisplayPlans.Clear();
