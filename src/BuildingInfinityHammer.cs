@@ -50,15 +50,15 @@ namespace CraftFrom
             // the next call binds again.
             routed = null;
             baseSelection = source.GetType("InfinityHammer.BaseSelection", true);
-            var availableSelection = AccessTools.DeclaredMethod(source.GetType("InfinityHammer.Selection", true), "Get");
-            var availableNoCost = AccessTools.DeclaredMethod(source.GetType("InfinityHammer.Configuration", true), "get_NoResourceCost");
-            if (!Signature(availableSelection, baseSelection) || !Signature(availableNoCost, typeof(bool)))
+            var getSelection = AccessTools.DeclaredMethod(source.GetType("InfinityHammer.Selection", true), "Get");
+            var getNoCost = AccessTools.DeclaredMethod(source.GetType("InfinityHammer.Configuration", true), "get_NoResourceCost");
+            if (!Signature(getSelection, baseSelection) || !Signature(getNoCost, typeof(bool)))
                 throw Changed("selection/cost query is unavailable");
             singleUse = AccessTools.DeclaredField(baseSelection, "SingleUse");
             if (singleUse == null || singleUse.IsStatic || singleUse.FieldType != typeof(bool))
                 throw Changed("selection state is unavailable");
-            selection = AccessTools.MethodDelegate<Func<object>>(availableSelection);
-            noCost = AccessTools.MethodDelegate<Func<bool>>(availableNoCost);
+            selection = AccessTools.MethodDelegate<Func<object>>(getSelection);
+            noCost = AccessTools.MethodDelegate<Func<bool>>(getNoCost);
             routed = source;
         }
 

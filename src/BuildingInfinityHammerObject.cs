@@ -90,16 +90,16 @@ namespace CraftFrom
             if (undoSource == worldEdit && undoDepth != null && endUndo != null)
                 return;
             var helper = worldEdit.GetType("WorldEditCommands.UndoHelper", true);
-            var oldDepth = AccessTools.DeclaredField(helper, "SubStack");
-            var oldEnd = AccessTools.DeclaredMethod(helper, "EndSubAction", Type.EmptyTypes);
-            if (oldDepth == null || !oldDepth.IsStatic || oldDepth.FieldType != typeof(int) ||
-                oldEnd == null || !oldEnd.IsStatic || oldEnd.IsGenericMethod || oldEnd.ReturnType != typeof(void) ||
-                oldEnd.GetParameters().Length != 0)
+            var subStack = AccessTools.DeclaredField(helper, "SubStack");
+            var endSubAction = AccessTools.DeclaredMethod(helper, "EndSubAction", Type.EmptyTypes);
+            if (subStack == null || !subStack.IsStatic || subStack.FieldType != typeof(int) ||
+                endSubAction == null || !endSubAction.IsStatic || endSubAction.IsGenericMethod || endSubAction.ReturnType != typeof(void) ||
+                endSubAction.GetParameters().Length != 0)
                 throw Changed("undo cleanup API is unavailable");
             // The delegate is created before any field is assigned, so a failure leaves the
             // earlier binding whole.
-            var function = AccessTools.MethodDelegate<Action>(oldEnd);
-            undoDepth = oldDepth;
+            var function = AccessTools.MethodDelegate<Action>(endSubAction);
+            undoDepth = subStack;
             endUndo = function;
             undoSource = worldEdit;
         }

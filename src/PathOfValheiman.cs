@@ -18,7 +18,7 @@ internal static class PathOfValheiman
     private static Assembly assembly;
     private static Harmony patches;
     // Methods that gained a guard depend on an explicit refresh.
-    private static readonly HashSet<MethodBase> Parents = [];
+    private static readonly HashSet<MethodBase> Guarded = [];
     private static readonly MethodInfo DoCraft = AccessTools.DeclaredMethod(typeof(InventoryGui), nameof(InventoryGui.DoCrafting));
     private static readonly Action<InventoryGui, Player> NativeCraft = (Action<InventoryGui, Player>)DoCraft.CreateDelegate(typeof(Action<InventoryGui, Player>));
 
@@ -147,7 +147,7 @@ internal static class PathOfValheiman
             Gate(AccessTools.DeclaredMethod(typeof(InventoryGui), "SetupRequirement"),
                 "Conveniences+InventoryGui_SetupRequirement_Chests", "Postfix", nameof(RequirementRow));
 
-            foreach (MethodBase parent in Parents) Recompose(patches, parent);
+            foreach (MethodBase guarded in Guarded) Recompose(patches, guarded);
 
             PovRunes.Install();
 
@@ -177,13 +177,13 @@ internal static class PathOfValheiman
 
     internal static void RequireLive(MethodBase original, MethodInfo hook)
     {
-        Patches patches = Harmony.GetPatchInfo(original);
+        Patches info = Harmony.GetPatchInfo(original);
         // The hook's own name picks which patch list to search. Any other name yields an empty
         // list and so always fails the check.
-        IEnumerable<Patch> installed = patches == null ? [] : hook.Name switch {
-            "Prefix" => patches.Prefixes,
-            "Postfix" => patches.Postfixes,
-            "Finalizer" => patches.Finalizers,
+        IEnumerable<Patch> installed = info == null ? [] : hook.Name switch {
+            "Prefix" => info.Prefixes,
+            "Postfix" => info.Postfixes,
+            "Finalizer" => info.Finalizers,
             _ => []
         };
         // Exactly one matching patch owned by PoV's id must be installed. Zero or duplicates
@@ -218,7 +218,7 @@ internal static class PathOfValheiman
     {
         MethodInfo hook = AccessTools.DeclaredMethod(Type(type), name);
         RequireLive(original, hook);
-        Parents.Add(original);
+        Guarded.Add(original);
         // Gate prefixes PoV's own hook method, not the game method. A guard returning false skips
         // PoV's hook for that call.
         patches.Patch(hook,
@@ -405,6 +405,6 @@ internal static class PathOfValheiman
         patches?.UnpatchSelf();
         PovStations.Uninstall();
         PovRunes.Uninstall();
-        Parents.Clear(); assembly = null;
+        Guarded.Clear(); assembly = null;
     }
 }

@@ -15,7 +15,7 @@ namespace CraftFrom
         private static readonly Func<InventoryGui, ItemDrop.ItemData, bool> CanRepair = AccessTools.MethodDelegate<Func<InventoryGui, ItemDrop.ItemData, bool>>(AccessTools.DeclaredMethod(typeof(InventoryGui), "CanRepair"), null, true);
         private static Func<Container, ItemDrop.ItemData> atAnvil;
         private static Func<ItemDrop.ItemData, bool> worn;
-        private static Func<bool> world;
+        private static Func<bool> chestsForRepair;
         private static Func<int> price;
         private static Func<int, string> shortage;
         private static FieldInfo auto;
@@ -33,12 +33,12 @@ namespace CraftFrom
             void Hook(MethodInfo target, string name) => h.Patch(target, new HarmonyMethod(typeof(PovRepair), name) { priority = Priority.First });
             if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue("zenritor.RepairRequiresMaterials", out var rrm) &&
                     rrm.Instance.GetType().Assembly.GetType("RepairRequiresMaterials.CraftFromRepairIntegration")
-                        ?.GetMethod("HandlesRepairButton", new Type[] { typeof(Player) }) is MethodInfo rrmLedger &&
-                    rrmLedger.IsStatic && rrmLedger.ReturnType == typeof(bool))
-                repairButtonOwner = (Func<Player, bool>)Delegate.CreateDelegate(typeof(Func<Player, bool>), rrmLedger);
+                        ?.GetMethod("HandlesRepairButton", new Type[] { typeof(Player) }) is MethodInfo handlesRepairButton &&
+                    handlesRepairButton.IsStatic && handlesRepairButton.ReturnType == typeof(bool))
+                repairButtonOwner = (Func<Player, bool>)Delegate.CreateDelegate(typeof(Func<Player, bool>), handlesRepairButton);
             atAnvil = PathOfValheiman.Bind<Func<Container, ItemDrop.ItemData>>(Unique, "AtAnvil");
             worn = PathOfValheiman.Bind<Func<ItemDrop.ItemData, bool>>(Unique, "Worn");
-            world = PathOfValheiman.Bind<Func<bool>>("CraftAttributes", "get_ChestsForRepair");
+            chestsForRepair = PathOfValheiman.Bind<Func<bool>>("CraftAttributes", "get_ChestsForRepair");
             price = PathOfValheiman.Bind<Func<int>>(Unique, "get_Cost");
             shortage = PathOfValheiman.Bind<Func<int, string>>(Unique, "Short");
             auto = AccessTools.DeclaredField(CraftFrom.PathOfValheiman.Type(Unique), "Auto");
@@ -67,10 +67,10 @@ namespace CraftFrom
             var near = ChestCatalog.Nearby(p, at ? (Component)at : p.GetCurrentCraftingStation());
             var plan = new CraftPlan { Player = p };
             long available = 0; int remaining = cost;
-            var entry = p.GetCurrentCraftingStation();
-            var origin = at ? at.transform.position : (entry ? entry.transform.position : p.transform.position);
+            var station = p.GetCurrentCraftingStation();
+            var origin = at ? at.transform.position : (station ? station.transform.position : p.transform.position);
             foreach (var (inv, chest) in MaterialSources.Read(p, near, origin, true,
-                    !Plugin.PoVChestNodesRequired || world())
+                    !Plugin.PoVChestNodesRequired || chestsForRepair())
                 .Concat(PovRunes.Nearby(p, at).Select(s => (s.Inventory, (Container)null))))
                 foreach (var item in inv.GetAllItemsInGridOrder())
                     if (item.m_dropPrefab && item.m_dropPrefab.name == Dust && item.m_stack > 0
@@ -121,9 +121,9 @@ namespace CraftFrom
 
         private static ItemDrop.ItemData First(InventoryGui gui, Player p)
         {
-            var worn = new List<ItemDrop.ItemData>();
-            p.GetInventory().GetWornItems(worn);
-            return worn.FirstOrDefault(item => CanRepair(gui, item));
+            var wornItems = new List<ItemDrop.ItemData>();
+            p.GetInventory().GetWornItems(wornItems);
+            return wornItems.FirstOrDefault(item => CanRepair(gui, item));
         }
         /// <summary>
         /// A repair button owned by the other plugin is left to it, but never while a paid repair
@@ -235,7 +235,7 @@ namespace CraftFrom
             }
             var station = p.GetCurrentCraftingStation();
             int cost = price();
-            var plan = Plan(p, at, cost, out int available);
+            var plan = Plan(p, at, cost, out _);
             if (plan == null) { completed?.Invoke(false); p.Message(MessageHud.MessageType.Center, shortage(cost)); return false; }
             var choices = plan.CaptureChoices();
             var chests = plan.Debits.Where(d => d.Chest).Select(d => d.Chest).Distinct().ToList();

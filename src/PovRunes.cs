@@ -39,7 +39,7 @@ internal static class PovRunes {
   const string Anvil = "RunicCraft.Anvil";
   static readonly AccessTools.FieldRef<InventoryGui, Inventory>
     DragInventory = AccessTools.FieldRefAccess<InventoryGui, Inventory>("m_dragInventory");
-  static Func<Player, bool> table;
+  static Func<Player, bool> atTable;
   static Func<Container, bool> isAnvil, isVault, cache, recovery, open;
   static Func<string, bool> dust, vaultItem;
   static Func<Player, List<Container>> anvils, vaults;
@@ -52,7 +52,7 @@ internal static class PovRunes {
   /// <summary>Detects a table before its state initializes.</summary>
   internal static bool DeferredTable(Player p) =>
     !Installed && p && p.GetCurrentCraftingStation() is { } station &&
-    (table?.Invoke(p) ?? Utils.GetPrefabName(station.gameObject) == "PT_RuneCarverTable");
+    (atTable?.Invoke(p) ?? Utils.GetPrefabName(station.gameObject) == "PT_RuneCarverTable");
   internal static void Install() {
     patches = new("zenritor.CraftFrom.PoVRunes");
     try {
@@ -69,7 +69,7 @@ internal static class PovRunes {
     Reset();
   }
   static void BindStores() {
-    table = PathOfValheiman.Bind<Func<Player, bool>>(Anvil, "AtTable");
+    atTable = PathOfValheiman.Bind<Func<Player, bool>>(Anvil, "AtTable");
     isAnvil = PathOfValheiman.Bind<Func<Container, bool>>(Anvil, "Is");
     cache = PathOfValheiman.Bind<Func<Container, bool>>(Anvil, "IsCache");
     open = PathOfValheiman.Bind<Func<Container, bool>>(Anvil, "Open");
@@ -110,7 +110,7 @@ internal static class PovRunes {
     Utils.GetPrefabName(chest.gameObject) is "PT_RunicAnvil" or "PT_RunicAnvilCache" or
       "PT_RuneVault" or "PT_RuneVaultRecovery");
   internal static bool AtTable(Player p) =>
-    Installed && PathOfValheiman.Active && p && table(p);
+    Installed && PathOfValheiman.Active && p && atTable(p);
   internal static bool IsAnvil(Container c) => Installed && c && isAnvil(c);
   internal static bool Open(Container c) => c && open(c);
   /// <summary>Checks PoV's local state, owner, nearby players and ward access.</summary>
@@ -185,10 +185,10 @@ internal static class PovRunes {
     /// </summary>
     BigInteger Amount(object value) => type == anvilStore ? (long)value : (BigInteger)count.GetValue(value);
     internal bool Refresh() {
-      var cached = State.GetString(type.Key, "");
+      var current = State.GetString(type.Key, "");
       // With the string unchanged the projection is kept, unless a repack is pending and this peer
       // lacks transaction authority.
-      if (cached == raw && (!repack || ChestAuthority.HasTransactionAuthority(chest))) return !Mutating;
+      if (current == raw && (!repack || ChestAuthority.HasTransactionAuthority(chest))) return !Mutating;
       // With authority, a changed string means another write happened since the projection, so the
       // ledger is withheld instead of rebuilt.
       if (Mutating || raw != null && ChestAuthority.HasTransactionAuthority(chest)) return false;
@@ -214,7 +214,7 @@ internal static class PovRunes {
           items.Add(item);
           projected[id] = item.m_stack;
         } }
-      raw = cached;
+      raw = current;
       return true;
     }
     internal override bool Ready() => chest && ChestAuthority.Ready(chest) &&
