@@ -64,13 +64,13 @@ static class CookingCollection
         internal bool Matches(ZDO state)
         {
             // The same "slot" key holds the item name as a string and the elapsed time as a float.
-            string vars = "slot" + Index.ToString();
+            string slotKey = "slot" + Index.ToString();
             return CookingSlotIdentity.Read(state, Index) == Identity &&
-                   state.GetString(vars) == Name &&
+                   state.GetString(slotKey) == Name &&
                    state.GetInt("slotstatus" + Index.ToString()) == Phase &&
                    state.GetBool(ZDOVars.s_cheatedQueued + Index) == Cheated &&
                    state.GetLong(ZDOVars.s_playerID + Index) == Crafter &&
-                   (Identity > 0 || state.GetFloat(vars) == Elapsed);
+                   (Identity > 0 || state.GetFloat(slotKey) == Elapsed);
         }
     }
     static ZDO State(CookingStation station)
@@ -165,8 +165,8 @@ static class CookingCollection
             List<Slot> selected = [];
             for (int i = 0; i < station.m_slots.Length; i++)
             {
-                string vars = "slot" + i;
-                string name = state.GetString(vars);
+                string slotKey = "slot" + i;
+                string name = state.GetString(slotKey);
                 if (string.IsNullOrEmpty(name) || !Done(station, name)) continue;
                 selected.Add(new()
                 {
@@ -176,7 +176,7 @@ static class CookingCollection
                     Phase = state.GetInt("slotstatus" + i),
                     Cheated = state.GetBool(ZDOVars.s_cheatedQueued + i),
                     Crafter = state.GetLong(ZDOVars.s_playerID + i),
-                    Elapsed = state.GetFloat(vars)
+                    Elapsed = state.GetFloat(slotKey)
                 });
             }
             // With no done slot the click is still consumed and no batch starts.

@@ -32,15 +32,15 @@ internal static class MaterialSources
     {
         // An inventory reachable by several routes is yielded only once, at its first position.
         var visited = new System.Collections.Generic.HashSet<Inventory>();
-        var worn = player.GetInventory();
-        if (worn is not null && visited.Add(worn)) yield return (worn, null);
+        var own = player.GetInventory();
+        if (own is not null && visited.Add(own)) yield return (own, null);
         // Written as !(x > 0) so a NaN range also counts as off. Only the player's own inventory
         // is offered then.
         if (!(ChestCatalog.Range > 0f)) yield break;
         foreach (var carried in CarriedContainers.Read(player))
             if (visited.Add(carried.Inventory)) yield return (carried.Inventory, null);
-        foreach (var carrier in CarriedMaterialProviders.Read(player))
-            if (visited.Add(carrier)) yield return (carrier, null);
+        foreach (var provided in CarriedMaterialProviders.Read(player))
+            if (visited.Add(provided)) yield return (provided, null);
         if (!allowWorld) yield break;
         var drawers = DrawerStorage.RefreshNearby(player, true);
         // With no drawers, chests keep the caller's order and are not sorted.

@@ -265,8 +265,7 @@ namespace CraftFrom
 			{
 				return piece.GetCreator();
 			}
-			long? creator = piece.GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator, 0L);
-			return creator.GetValueOrDefault();
+			return piece.GetComponent<ZNetView>()?.GetZDO()?.GetLong(ZDOVars.s_creator, 0L) ?? 0L;
 		}
 
 		internal static bool NetworkFeed(ZDO station, long owner, ZDO chest)
@@ -471,9 +470,8 @@ namespace CraftFrom
 				{
 					return true;
 				}
-				int? pending = view.GetZDO()?.GetInt("pt.q", 0);
 				// A missing view or ZDO counts as pending, and only a stored 0 means free.
-				return !(pending.HasValue && pending.Value == 0);
+				return view.GetZDO()?.GetInt("pt.q", 0) != 0;
 			}
 			return false;
 		}
