@@ -178,16 +178,16 @@ namespace CraftFrom
     static bool FineDiningContract()
     {
       if (!FineDiningExperience()) return false;
-      return acq("CookItem", "CookingStationPlannedAddPatch", "Transpiler", true, typeof(IEnumerable<CodeInstruction>), typeof(IEnumerable<CodeInstruction>))
-        && acq("RPC_AddItem", "CookingStationSlotPlanPatch", "Prefix", false, typeof(void), typeof(CookingStation), typeof(long), typeof(string))
-        && acq("OnInteract", "CookingStationPlannedExperiencePatch", "Transpiler", true, typeof(IEnumerable<CodeInstruction>), typeof(IEnumerable<CodeInstruction>));
+      return HasFineDiningPatch("CookItem", "CookingStationPlannedAddPatch", "Transpiler", true, typeof(IEnumerable<CodeInstruction>), typeof(IEnumerable<CodeInstruction>))
+        && HasFineDiningPatch("RPC_AddItem", "CookingStationSlotPlanPatch", "Prefix", false, typeof(void), typeof(CookingStation), typeof(long), typeof(string))
+        && HasFineDiningPatch("OnInteract", "CookingStationPlannedExperiencePatch", "Transpiler", true, typeof(IEnumerable<CodeInstruction>), typeof(IEnumerable<CodeInstruction>));
     }
 
     /// <summary>
     /// A patch counts only if its owner, declaring type, assembly and exact static non-generic
     /// signature all match.
     /// </summary>
-    internal static bool acq(string target, string type, string method, bool transpiler, Type result, params Type[] arguments)
+    internal static bool HasFineDiningPatch(string target, string type, string method, bool transpiler, Type result, params Type[] arguments)
     {
       var info = Harmony.GetPatchInfo(AccessTools.DeclaredMethod(typeof(CookingStation), target));
       var patches = transpiler ? info?.Transpilers : info?.Prefixes;
@@ -258,7 +258,7 @@ namespace CraftFrom
       // so any further nested call is skipped.
       if (active != null)
       {
-        var expected = entering && station == active.Station && user == (Humanoid)active.Player;
+        var expected = entering && station == active.Station && user == active.Player;
         entering = false;
         return expected;
       }
@@ -270,12 +270,11 @@ namespace CraftFrom
       // From here on the original is always skipped and failure is reported.
       result = false;
       if (pending != null || player.IsDead() || player.IsTeleporting()) return false;
-      if (!fuel && station is CookingStation direct && direct.m_requireFire && !ProductionPlanner.FireLit(direct))
+      if (!fuel && station is CookingStation cooking && cooking.m_requireFire && !ProductionPlanner.FireLit(cooking))
       { Message(player, "$msg_needfire"); return false; }
       var fill = FillAllRequested();
       var autoBatch = PovStations.BatchCook(station, fuel);
-      var modifier = fill || autoBatch;
-      var limit = ProductionPlanner.Limit(station, fuel, modifier);
+      var limit = ProductionPlanner.Limit(station, fuel, fill || autoBatch);
       // Example: a full cooking station with no free slot reports no room rather than full.
       if (limit == 0) { Message(player, station is CookingStation && !fuel ? "$msg_nocookroom" : "$msg_itsfull"); return false; }
       var nearby = ChestCatalog.Nearby(player, station).ToArray();
@@ -301,7 +300,7 @@ namespace CraftFrom
           if (!granted || !station || !player || player != Player.m_localPlayer || player.IsDead() || player.IsTeleporting() ||
             !Available(station, true) || !ChestAuthority.Ready(station) || chests.Any(c => !c || !ChestAuthority.Ready(c)))
           { if (player) Message(player, "$msg_missingrequirement"); return; }
-          if (automatic && station is Fermenter emptyFermenter) ProductionFacilities.RefreshFermenterCover(emptyFermenter);
+          if (automatic && station is Fermenter fermenter) ProductionFacilities.RefreshFermenterCover(fermenter);
           // The fermenter changed since planning (new content, or a restarted batch), so the plan
           // no longer applies and nothing is inserted.
           if (batchState != null && (batchState.GetInt(ZDOVars.s_content, 0) != previousContent ||
@@ -314,16 +313,16 @@ namespace CraftFrom
             ProductionPlanner.Capacity(station, fuel) < replacement.Sum(d => d.Amount) ||
             (automatic && !fuel && station is CookingStation doneStation && ProductionPlanner.HaveDone(doneStation)))
           { Message(player, "$msg_missingrequirement"); return; }
-          var firstRunOfQueue = 0;
+          var inserted = 0;
           foreach (var debit in replacement)
             for (var i = 0; i < debit.Amount; i++)
             {
               // After the first unit, an automatic batch continues only while BatchCook still
               // holds, unless fill-all was requested and the item matches the selected one.
-              if (firstRunOfQueue > 0 && autoBatch && (!fill || (selected != null && debit.Item != selected)) &&
+              if (inserted > 0 && autoBatch && (!fill || (selected != null && debit.Item != selected)) &&
                 !PovStations.BatchCook(station, fuel)) return;
               if (!RunOne(station, player, debit, fuel, automatic)) return;
-              firstRunOfQueue++;
+              inserted++;
             }
         }, station, false, plan.Select(d => d.Inventory));
       }
@@ -344,16 +343,15 @@ namespace CraftFrom
         !debit.Inventory.ContainsItem(debit.Item) || !ProductionPlanner.Accepts(station, fuel, debit.Item, automatic) ||
         !ContextValid(station, automatic)) return false;
       var view = ProductionFacilities.View(station);
-      var inventories = new[] { debit.Inventory };
-      var sources = MaterialSources.Snapshots(inventories, player);
+      var sources = MaterialSources.Snapshots(new[] { debit.Inventory }, player);
       // Station data, runtime state and source inventories are captured before the call so a
       // rejected insertion can be undone.
       var before = new StationSnapshot(view.GetZDO());
-      var createdRuntime = ProductionFacilities.CaptureRuntime(station);
+      var restoreRuntime = ProductionFacilities.CaptureRuntime(station);
       var fuelBefore = ProductionFacilities.Fuel(station);
       // -1 marks cases where no count or slot index is compared.
       var queueBefore = fuel ? -1 : station is Smelter ? view.GetZDO().GetInt(ZDOVars.s_queued, 0) :
-        station is CookingStation one ? ProductionPlanner.FreeSlot(one) : station is Turret ? view.GetZDO().GetInt(ZDOVars.s_ammo, 0) : -1;
+        station is CookingStation cooking ? ProductionPlanner.FreeSlot(cooking) : station is Turret ? view.GetZDO().GetInt(ZDOVars.s_ammo, 0) : -1;
       var insertion = new ActiveInsertion { Station = station, Player = player, Debit = debit, Fuel = fuel, Automatic = automatic };
       active = insertion;
       // Only these methods are both invoked by RunOne and carry this class's prefix, so only they
@@ -398,7 +396,7 @@ namespace CraftFrom
           if (accepted && waitBefore) PovStations.TagQueue(view.GetZDO(), debit.Item);
           // Each restore sits in its own finally, so a throw while restoring the station still
           // restores the runtime state and then the chest inventories.
-          if (!accepted) { try { before.Restore(); } finally { try { createdRuntime(); } finally { InventorySnapshot.RestoreAll(sources); } } }
+          if (!accepted) { try { before.Restore(); } finally { try { restoreRuntime(); } finally { InventorySnapshot.RestoreAll(sources); } } }
         }
         finally
         {
@@ -431,7 +429,7 @@ namespace CraftFrom
       => !automatic || !(station is Fermenter fermenter) || PovStations.Second(fermenter, false) ||
         (ProductionFacilities.FermenterHasRoof(fermenter) && !ProductionFacilities.FermenterExposed(fermenter));
 
-    // For ammo this stat is the original exactly once post-confirmation success, not payment/gate.
+    // For turret ammo the stat is raised once, after the insertion is accepted, not at payment.
     static void TurretStat(Game game, PlayerStatType stat, float amount, bool cheated)
     {
       if (active?.Station is Turret && stat == PlayerStatType.TurretAmmoAdded)
@@ -517,9 +515,9 @@ namespace CraftFrom
       // Held interaction is swallowed during fill-all, when repeat is disabled, or when the repeat
       // interval has not yet passed.
       if (hold && (fill || __instance.m_holdRepeatInterval <= 0f || Time.time - FireplaceLastUse(__instance) < __instance.m_holdRepeatInterval)) { __result = false; return false; }
-      var view = __instance.GetComponent<ZNetView>().GetZDO();
+      var zdo = __instance.GetComponent<ZNetView>().GetZDO();
       // A plain press on a lit fireplace that can be turned off keeps its original toggle.
-      if (__instance.m_canTurnOff && !hold && !alt && !fill && view.GetFloat(ZDOVars.s_fuel, 0f) > 0f) return true;
+      if (__instance.m_canTurnOff && !hold && !alt && !fill && zdo.GetFloat(ZDOVars.s_fuel, 0f) > 0f) return true;
       return Start(__instance, user, null, true, true, ref __result);
     }
     [HarmonyPatch(typeof(Fireplace), nameof(Fireplace.UseItem)), HarmonyPrefix, HarmonyPriority(Priority.First)]

@@ -146,8 +146,7 @@ namespace CraftFrom
       {
         // A pending promotion blocks all input. An empty fermenter takes one item, or two when
         // PovStations.Double holds.
-        bool promotionPending = PovStations.PromotionPending(fermenter);
-        if (promotionPending)
+        if (PovStations.PromotionPending(fermenter))
           return 0;
         bool occupied = !ProductionFacilities.FermenterEmpty(fermenter);
         if (occupied)
