@@ -48,7 +48,7 @@ static class CraftExecution {
     return Begin(__instance, player);
   }
 
-  internal static bool Begin(InventoryGui __instance, Player player) {
+  internal static bool Begin(InventoryGui gui, Player player) {
     // Run invokes the patched method, so this prefix runs again inside it. enterOriginal lets
     // exactly that one nested entry reach the vanilla body. It is cleared at once, so any further
     // nested call is skipped.
@@ -58,13 +58,12 @@ static class CraftExecution {
       return original;
     }
     if (!player || player != Player.m_localPlayer ||
-        !RecipeField.Invoke(__instance) || Free(player))
+        !RecipeField.Invoke(gui) || Free(player))
       return true;
     // A call arriving while a claim is in flight is dropped, not queued.
     if (pending != null)
       return false;
 
-    var gui = __instance;
     var recipe = RecipeField.Invoke(gui);
     var upgrade = Upgrade.Invoke(gui);
     if (!PathOfValheiman.NormalCraft(recipe, upgrade)) return true;

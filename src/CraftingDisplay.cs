@@ -247,19 +247,18 @@ internal static class CraftingDisplay {
           (PathOfValheiman.Active && !OwnsRecipe(__instance)) ||
           !__instance.m_requireOnlyOneIngredient ||
           !player || (panel == Panel.None && CraftExecution.Active == null)) return true;
-      int singleAmount;
       // This call goes through the SelectedIngredient patch, so the item and extra amount come
       // from the plan.
       singleReqItem = player.GetFirstRequiredItem(player.GetInventory(), __instance,
-        quality, out need, out singleAmount, craftMultiplier);
+        quality, out need, out int singleAmount, craftMultiplier);
       // No affordable ingredient means zero output, and vanilla is skipped.
       if (singleReqItem == null) { __result = 0; return false; }
 
       // For example, an item of quality 3 with m_amount 2 and multiplier 0.5 gives ceil(2 * 2 *
       // 0.5) = 2. With singleAmount 1 and craftMultiplier 3, the output is (2 + 2 + 1) * 3 = 15.
-      int quantifier = Mathf.CeilToInt((singleReqItem.m_quality - 1) *
+      int qualityExtra = Mathf.CeilToInt((singleReqItem.m_quality - 1) *
         __instance.m_amount * __instance.m_qualityResultAmountMultiplier);
-      __result = (__instance.m_amount + quantifier + singleAmount) * craftMultiplier;
+      __result = (__instance.m_amount + qualityExtra + singleAmount) * craftMultiplier;
       return false;
     }
   }
@@ -285,20 +284,20 @@ internal static class CraftingDisplay {
       // With more than four entries, vanilla pages through them. With 6 entries and 4 rows there
       // are (6 + 3) / 4 = 2 pages. At fixedTime 5 the page is 5 % 2 = 1, so entries 4 and 5 fill
       // rows 0 and 1.
-      int visual = ___m_reqList.Count <= 4 ? 0 :
+      int firstShown = ___m_reqList.Count <= 4 ? 0 :
         (int)Time.fixedTime % ((___m_reqList.Count + rows.Length - 1) / rows.Length) * rows.Length;
       // Keep vanilla's compacted range, but its every-4-second alternating
       // visual entry must not change the absolute canonical recipe row.
-      for (int requirement = 0, group = 0; requirement < ___m_reqList.Count &&
-          requirement < visual + rows.Length; requirement++) {
-        var entry = ___m_reqList[requirement];
-        while (group < requirements.Length && requirements[group] != entry) group++;
-        if (group >= requirements.Length) break;
-        var source = availability[group++];
-        // Entries on earlier pages still advance group before being skipped.
-        if (requirement < visual) continue;
+      for (int index = 0, resource = 0; index < ___m_reqList.Count &&
+          index < firstShown + rows.Length; index++) {
+        var entry = ___m_reqList[index];
+        while (resource < requirements.Length && requirements[resource] != entry) resource++;
+        if (resource >= requirements.Length) break;
+        var source = availability[resource++];
+        // Entries on earlier pages still advance resource before being skipped.
+        if (index < firstShown) continue;
         // The label is looked up once per row transform and released with it.
-        var amountText = AmountTexts.GetValue(rows[requirement - visual].transform, FindText);
+        var amountText = AmountTexts.GetValue(rows[index - firstShown].transform, FindText);
         // This uses the effective amount from DisplayRows. For example, 3 per craft with a doubled
         // amount of 2 shows 6.
         int required = entry.GetAmount(quality) * amount;

@@ -182,11 +182,11 @@ internal static class MaterialOperations
         Func<ItemDrop.ItemData, bool> filter, bool partial)
     {
         Plan plan = new();
-        (Inventory Inventory, Container Chest)[] snapshots = Inventories(player, chests).ToArray();
+        (Inventory Inventory, Container Chest)[] sources = Inventories(player, chests).ToArray();
         foreach (KeyValuePair<string, int> cost in costs)
         {
             int remaining = cost.Value;
-            foreach ((Inventory inventory, Container chest) in snapshots)
+            foreach ((Inventory inventory, Container chest) in sources)
             {
                 foreach (ItemDrop.ItemData item in inventory.GetAllItems().Where(i => Eligible(i, cost.Key, partial))
                                                             .OrderBy(i => i.m_quality).ToArray())
@@ -317,9 +317,9 @@ internal static class MaterialOperations
                     }
                     // Recount against the granted chests only, capped at the count approved before
                     // waiting.
-                    int fresh = Affordable(player, costs, chests, count, filter);
+                    int units = Affordable(player, costs, chests, count, filter);
                     // Revalidate availability against the chests now granted.
-                    for (int i = 0; i < fresh; i++)
+                    for (int i = 0; i < units; i++)
                     {
                         if (!request.Valid() || chests.Any(c => !ChestAuthority.Ready(c)))
                         {
@@ -333,7 +333,7 @@ internal static class MaterialOperations
                         bool receiptOpen = false;
                         // Set only after payment succeeded and the state was rechecked. Only from
                         // then on may apply have run, so only then is rollback(i) needed.
-                        bool paymentKnownToRoll = false;
+                        bool rollbackNeeded = false;
                         bool previousCheat = CurrentCheated;
                         Exception failure = null;
                         request.Applying = true;
@@ -345,7 +345,7 @@ internal static class MaterialOperations
                                 if (!request.Valid() || chests.Any(c => !ChestAuthority.Ready(c)))
                                     throw new InvalidOperationException("Material operation changed during payment.");
                                 receiptOpen = true;
-                                paymentKnownToRoll = true;
+                                rollbackNeeded = true;
                                 // The unit counts as cheated when any stack that
                                 // paid for it was cheated.
                                 CurrentCheated = plan.Debits.Any(d => d.Item.m_cheated);
@@ -375,7 +375,7 @@ internal static class MaterialOperations
                                 {
                                     // The caller undoes its side before the source inventories are
                                     // restored from the snapshots taken before payment.
-                                    if (paymentKnownToRoll) rollback(i);
+                                    if (rollbackNeeded) rollback(i);
                                     RestoreSources(plan, snapshots);
                                 }
                                 catch (Exception rollbackError)

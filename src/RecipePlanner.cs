@@ -64,7 +64,7 @@ namespace CraftFrom
         /// supply is reread.
         /// </summary>
         private static Supply display, personal;
-        private static float refreshRunes;
+        private static float nextRuneRefresh;
         private static CraftingStation displayStation;
         private static Player displayPlayer;
         private static ItemDrop.ItemData displayExcluded;
@@ -116,10 +116,10 @@ namespace CraftFrom
                 if (display == null || displayPlayer != player || displayExcluded != excluded ||
                     displayRevision != ChestCatalog.Revision || displayOrderingRevision != ChestCatalog.OrderingRevision ||
                     displayWorldLevel != Game.m_worldLevel ||
-                    displayStation != player.GetCurrentCraftingStation() || PovRunes.AtTable(player) && Time.unscaledTime >= refreshRunes)
+                    displayStation != player.GetCurrentCraftingStation() || PovRunes.AtTable(player) && Time.unscaledTime >= nextRuneRefresh)
                 {
                     display = Read(player, chests, excluded, true); personal = null;
-                    refreshRunes = Time.unscaledTime + 0.2f;
+                    nextRuneRefresh = Time.unscaledTime + 0.2f;
                     displayStation = player.GetCurrentCraftingStation();
                     displayRevision = ChestCatalog.Revision;
                     displayOrderingRevision = ChestCatalog.OrderingRevision;
@@ -155,7 +155,7 @@ namespace CraftFrom
             for (int i = 0; i < cached.Costs.Length; i++)
             {
                 var requirement = recipe.m_resources[i];
-                (string, int, int, int, bool) cost = default;
+                (string Name, int Target, int MaxQuality, int ExtraAmount, bool Known) cost = default;
                 // Rows for the other station kind, rows without an item and zero amounts stay
                 // default, so they compare equal across calls.
                 if (requirement != null && requirement.m_resItem && requirement.m_upgraderResource == upgrader)
@@ -172,8 +172,8 @@ namespace CraftFrom
                     }
                 }
                 var old = cached.Costs[i];
-                if (old.Name != cost.Item1 || old.Target != cost.Item2 || old.MaxQuality != cost.Item3 ||
-                    old.ExtraAmount != cost.Item4 || old.Known != cost.Item5) { cached.Costs[i] = cost; fresh = true; }
+                if (old.Name != cost.Name || old.Target != cost.Target || old.MaxQuality != cost.MaxQuality ||
+                    old.ExtraAmount != cost.ExtraAmount || old.Known != cost.Known) { cached.Costs[i] = cost; fresh = true; }
             }
             if (fresh)
             {
@@ -247,16 +247,16 @@ namespace CraftFrom
         /// quality 3 is never considered. Returns null when no quality lies in range.
         /// </summary>
         private static Stock BestRemaining(SortedDictionary<int, Stock> qualities,
-            Dictionary<Stock, long> used, int maxQuality, long needed)
+            Dictionary<Stock, long> reserved, int maxQuality, long needed)
         {
             Stock result = null; long bestRemaining = -1; bool sufficient = false;
             foreach (var candidate in qualities)
             {
                 if (candidate.Key < 1 || candidate.Key > maxQuality) continue;
                 var stock = candidate.Value;
-                used.TryGetValue(stock, out long reserved);
-                if (stock.OnHand - reserved >= needed) return stock;
-                long remaining = stock.Total - reserved;
+                reserved.TryGetValue(stock, out long used);
+                if (stock.OnHand - used >= needed) return stock;
+                long remaining = stock.Total - used;
                 if (!sufficient && remaining > bestRemaining) { result = stock; bestRemaining = remaining; sufficient = remaining >= needed; }
             }
             return result;
@@ -294,7 +294,7 @@ namespace CraftFrom
 
             var demands = new List<Demand>();
             var grouped = new Dictionary<string, List<Demand>>();
-            bool chosen = true;
+            bool complete = true;
             // With alternatives, on-hand stock is tried first and the fetchable
             // totals of known materials second; the first ready alternative
             // produces the plan.
@@ -308,7 +308,7 @@ namespace CraftFrom
                     var shared = requirement.m_resItem.m_itemData.m_shared;
                     // An amount beyond int range or an item absent from supply fails a normal
                     // recipe, but only skips one alternative.
-                    if (amountLong > int.MaxValue || !supply.ByName.TryGetValue(shared.m_name, out var qualities)) { if (!recipe.m_requireOnlyOneIngredient) { if (chosenQualities == null) return null; chosen = false; } continue; }
+                    if (amountLong > int.MaxValue || !supply.ByName.TryGetValue(shared.m_name, out var qualities)) { if (!recipe.m_requireOnlyOneIngredient) { if (chosenQualities == null) return null; complete = false; } continue; }
                     var demand = new Demand { Index = index, Amount = (int)amountLong, MaxQuality = shared.m_maxQuality };
                     if (recipe.m_requireOnlyOneIngredient)
                     {
@@ -341,16 +341,16 @@ namespace CraftFrom
                 // Rows naming the same item are assigned together so they cannot overbook a shared
                 // quality. Different names never share a stock, so one reservation map serves all
                 // groups.
-                if (!Assign(pair.Value, 0, supply.ByName[pair.Key], reserved)) { if (chosenQualities == null) return null; chosen = false; }
+                if (!Assign(pair.Value, 0, supply.ByName[pair.Key], reserved)) { if (chosenQualities == null) return null; complete = false; }
                 else if (chosenQualities != null) foreach (var demand in pair.Value) chosenQualities[demand.Index] = demand.Quality;
             }
-            if (!chosen) return null; // already populated with achievable rows
+            if (!complete) return null; // already populated with achievable rows
             // Rows that landed on the same stock are debited once with their sum. For example, two
             // rows of 3 on one stock give a single walk over its stacks for 6.
-            var grouped2 = new Dictionary<Stock, long>();
-            foreach (var demand in demands) { grouped2.TryGetValue(demand.Chosen, out long current); grouped2[demand.Chosen] = current + demand.Amount; }
+            var perStock = new Dictionary<Stock, long>();
+            foreach (var demand in demands) { perStock.TryGetValue(demand.Chosen, out long current); perStock[demand.Chosen] = current + demand.Amount; }
             foreach (var demand in demands)
-                if (grouped2.TryGetValue(demand.Chosen, out long needed)) { AddDebits(plan, demand.Chosen, needed, excluded); grouped2.Remove(demand.Chosen); }
+                if (perStock.TryGetValue(demand.Chosen, out long needed)) { AddDebits(plan, demand.Chosen, needed, excluded); perStock.Remove(demand.Chosen); }
             return plan;
         }
 
