@@ -70,7 +70,7 @@ internal static class ModText
     internal static string Get(string key)
     {
         // Reading Revision performs any pending load before the lookup. An unknown key throws.
-        var read = Revision;
+        _ = Revision;
         return current[key];
     }
     internal static string EnglishText(string key) => English[key];
@@ -92,44 +92,44 @@ internal static class ModText
         // text.
         var next = new Dictionary<string, string>(English, StringComparer.Ordinal);
         var paths = FindTranslations(language);
-        foreach (var file in paths.Where(file => file.BuiltInEnglish))
+        foreach (var file in paths.Where(file => file.IsEnglish))
             MergeUserFile(next, file.Path);
         if (language == "Korean")
             foreach (var pair in ReadBuiltIn(language)) next[pair.Key] = pair.Value;
-        foreach (var file in paths.Where(file => !file.BuiltInEnglish))
+        foreach (var file in paths.Where(file => !file.IsEnglish))
             MergeUserFile(next, file.Path);
         current = next;
         selected = true;
         revision++;
     }
-    private static List<(string Path, bool BuiltInEnglish, int Priority)> FindTranslations(string language)
+    private static List<(string Path, bool IsEnglish, int Priority)> FindTranslations(string language)
     {
         var exactFile = language + ".yml";
         const string prefix = "CraftFrom.";
         var configRoot = Path.GetFullPath(BepInEx.Paths.ConfigPath);
         var configDirectory = configRoot + Path.DirectorySeparatorChar;
-        var outputDirectory = Path.GetFullPath(DirectoryPath);
-        var found = new List<(string Path, bool BuiltInEnglish, int Priority)>();
+        var translationsDirectory = Path.GetFullPath(DirectoryPath);
+        var found = new List<(string Path, bool IsEnglish, int Priority)>();
         var directories = new Stack<DirectoryInfo>();
         directories.Push(new DirectoryInfo(BepInEx.Paths.BepInExRootPath));
         while (directories.Count > 0)
         {
-            var current = directories.Pop();
+            var folder = directories.Pop();
             try
             {
-                var catalog = current.FullName.Equals(outputDirectory, PathComparison);
+                var inTranslationsFolder = folder.FullName.Equals(translationsDirectory, PathComparison);
                 // Symlinked folders are followed only from inside the plugins or config roots, or
                 // into those roots themselves. Elsewhere they are skipped.
-                var pluginCatalog = current.FullName.Equals(BepInEx.Paths.PluginPath, PathComparison) || current.FullName.Equals(configRoot, PathComparison);
+                var inPluginOrConfigRoot = folder.FullName.Equals(BepInEx.Paths.PluginPath, PathComparison) || folder.FullName.Equals(configRoot, PathComparison);
                 // Files merge in ascending priority, so later files win. The plugin's own folder
                 // (0) loses to other folders (1), which lose to the config tree (2).
-                var priority = current.FullName.Equals(configRoot, PathComparison) || current.FullName.StartsWith(configDirectory, PathComparison) ? 2
-                    : current.FullName.Equals(pluginDirectory, PathComparison) ? 0 : 1;
-                foreach (var entry in current.GetFileSystemInfos())
+                var priority = folder.FullName.Equals(configRoot, PathComparison) || folder.FullName.StartsWith(configDirectory, PathComparison) ? 2
+                    : folder.FullName.Equals(pluginDirectory, PathComparison) ? 0 : 1;
+                foreach (var entry in folder.GetFileSystemInfos())
                 {
                     if (entry is DirectoryInfo directory)
                     {
-                        if ((directory.Attributes & FileAttributes.ReparsePoint) == 0 || pluginCatalog
+                        if ((directory.Attributes & FileAttributes.ReparsePoint) == 0 || inPluginOrConfigRoot
                             || directory.FullName.Equals(configRoot, PathComparison) || directory.FullName.Equals(BepInEx.Paths.PluginPath, PathComparison))
                             directories.Push(directory);
                         continue;
@@ -139,7 +139,7 @@ internal static class ModText
                     // "CraftFrom.German.yml". Inside it, "German.yml" alone is enough.
                     if (logicalName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                         logicalName = logicalName.Substring(prefix.Length);
-                    else if (!catalog)
+                    else if (!inTranslationsFolder)
                         continue;
                     var englishFile = logicalName.Equals("English.yml", StringComparison.OrdinalIgnoreCase);
                     if (englishFile || logicalName.Equals(exactFile, StringComparison.OrdinalIgnoreCase))
@@ -148,7 +148,7 @@ internal static class ModText
             }
             catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
             {
-                Plugin.Log.LogWarning("Could not scan translations in '" + current.FullName + "': " + exception.Message);
+                Plugin.Log.LogWarning("Could not scan translations in '" + folder.FullName + "': " + exception.Message);
             }
         }
         // Ordinal comparison on '/'-normalised paths gives the same merge order on every platform.

@@ -265,8 +265,8 @@ namespace CraftFrom
     }
 
     // Plugin.Start hands the hover group's Harmony here once every plug-in is loaded, so a station
-    // time hook for Freydis would be patched with it and removed with that group. src/ names no
-    // Freydis type or method to bind, so nothing is patched and nothing can throw.
+    // time hook for Freydis would be patched with it and removed with that group. No
+    // Freydis type or method is bound, so nothing is patched and nothing can throw.
     internal static class StationFreydisTime
     {
         internal static void Install(Harmony harmony) { }

@@ -126,9 +126,9 @@ namespace CraftFrom
         {
             try
             {
-                bool paged = Enabled();
+                bool panelEnabled = Enabled();
                 bool inputOrder = Plugin.ShowInputOrderHint?.Value == true;
-                if ((!paged && !inputOrder) || !CanShow(currentHud, player) ||
+                if ((!panelEnabled && !inputOrder) || !CanShow(currentHud, player) ||
                     !TryResolve(player.GetHoverObject(), out Component station, out bool fuel))
                 {
                     Hide();
@@ -140,7 +140,7 @@ namespace CraftFrom
                     AppendInputOrder(currentHud.m_hoverName);
                 // The order hint can show while the icons are off; in that case only the panel is
                 // hidden.
-                if (!paged || !StationHoverRouting.AllowStandalone(station, fuel))
+                if (!panelEnabled || !StationHoverRouting.AllowStandalone(station, fuel))
                 {
                     Hide();
                     return;
@@ -166,13 +166,13 @@ namespace CraftFrom
         {
             if (!hover || string.IsNullOrEmpty(hover.text)) return;
 
-            int language = ModText.Revision;
+            int revision = ModText.Revision;
             // Starts at -1 so the first call always builds the line; it is rebuilt only when the
             // mod text revision changes.
-            if (orderHintRevision != language)
+            if (orderHintRevision != revision)
             {
                 orderHintLine = OrderHintStyle + ModText.Get("input_order") + "</color></size>";
-                orderHintRevision = language;
+                orderHintRevision = revision;
             }
 
             string line = orderHintLine, text = hover.text;
