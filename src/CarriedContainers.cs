@@ -97,33 +97,33 @@ namespace CraftFrom {
                         object container = data == null ? null : b.Get.Invoke(data, new object[] { "" });
                         if (!b.Quiver && container == null) continue;
                         if (!Allowed(b, data, container)) continue;
-                        Carried old;
+                        Carried entry;
                         // A cached entry is reused only while the same binding, container and data
                         // objects are attached to the item.
-                        bool current = Cached.TryGetValue(item, out old) && old.Binding == b && old.Container == container && old.Data == data && (old.Mutating || old.Ready());
+                        bool current = Cached.TryGetValue(item, out entry) && entry.Binding == b && entry.Container == container && entry.Data == data && (entry.Mutating || entry.Ready());
                         Inventory source;
                         // Quivers are reread every pass. A gem bag whose data is the one in
                         // openEquipment must use openInventory; otherwise the cached inventory is
                         // kept, or a fresh one is read.
                         if (b.Quiver) source = (Inventory)b.Read.Invoke(null, new object[] { item });
                         else if (b.OpenInfo != null && b.OpenInfo.GetValue(null) == data) source = (Inventory)b.OpenInventory.GetValue(null);
-                        else if (current) source = old.Inventory;
+                        else if (current) source = entry.Inventory;
                         else source = b.InventoryField != null ? (Inventory)b.InventoryField.GetValue(container) : (Inventory)b.Read.Invoke(container, Array.Empty<object>());
                         if (source == null) continue;
                         // Unsubscribe the old inventory before subscribing the new, or its change
                         // events would keep invalidating the catalog.
-                        if (!current || old.Inventory != source) {
-                            Retire(old);
-                            old = new Carried { Binding = b, Player = player, Item = item, Data = data, Container = container, Inventory = source };
+                        if (!current || entry.Inventory != source) {
+                            Retire(entry);
+                            entry = new Carried { Binding = b, Player = player, Item = item, Data = data, Container = container, Inventory = source };
                             // Snapshot of the item's custom data, so Ready can detect writes made
                             // elsewhere.
-                            old.Remember();
-                            source.m_onChanged += old.Changed;
-                            Cached[item] = old;
-                            MaterialSources.Register(old);
+                            entry.Remember();
+                            source.m_onChanged += entry.Changed;
+                            Cached[item] = entry;
+                            MaterialSources.Register(entry);
                             ChestCatalog.Invalidate();
                         }
-                        seen.Add(item); inventories.Add(old); break;
+                        seen.Add(item); inventories.Add(entry); break;
                     } catch (Exception e) { Warn(b.Id, e); }
                 }
             }

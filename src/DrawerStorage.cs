@@ -13,8 +13,8 @@ namespace CraftFrom
     {
         static readonly HashSet<(long Peer, long Message, ZDOID Drawer)> Deposits = new HashSet<(long, long, ZDOID)>();
         static readonly Dictionary<Component, Drawer> Sources = new Dictionary<Component, Drawer>();
-        static Type type;
-        static FieldInfo all;
+        static Type drawerType;
+        static FieldInfo allDrawers;
         static PropertyInfo itemValid;
         static Harmony patches;
         [ThreadStatic] static ZRoutedRpc.RoutedRPCData envelope;
@@ -52,14 +52,14 @@ namespace CraftFrom
                 // A projection that differs from the ZDO is left alone while a change is in
                 // progress or a transaction holds authority, so pending edits are not overwritten.
                 if (Mutating || ChestAuthority.HasTransactionAuthority(Component)) return false;
-                GameObject source = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(prefab) : null;
+                GameObject itemPrefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(prefab) : null;
                 // An empty drawer may name an unknown prefab; a stocked one needs a real item
                 // prefab.
-                if (amount > 0 && (!source || !source.GetComponent<ItemDrop>())) return false;
+                if (amount > 0 && (!itemPrefab || !itemPrefab.GetComponent<ItemDrop>())) return false;
                 Inventory.GetAllItems().Clear();
                 if (amount > 0)
                 {
-                    ItemDrop.ItemData item = source.GetComponent<ItemDrop>().m_itemData.Clone(); item.m_dropPrefab = source; item.m_stack = amount; item.m_quality = quality;
+                    ItemDrop.ItemData item = itemPrefab.GetComponent<ItemDrop>().m_itemData.Clone(); item.m_dropPrefab = itemPrefab; item.m_stack = amount; item.m_quality = quality;
                     // The inventory is 1 by 1, so the single stack sits at the origin.
                     item.m_worldLevel = (byte)Game.m_worldLevel; item.m_gridPos = new Vector2i(0, 0); Inventory.GetAllItems().Add(item);
                 }
@@ -69,8 +69,8 @@ namespace CraftFrom
         /// <summary>
         /// Only the exact drawer type counts, not subclasses.
         /// </summary>
-        internal static bool IsDrawer(Component component) => component && type != null && component.GetType() == type;
-        internal static Component Find(GameObject instance) => instance && type != null ? instance.GetComponent(type) : null;
+        internal static bool IsDrawer(Component component) => component && drawerType != null && component.GetType() == drawerType;
+        internal static Component Find(GameObject instance) => instance && drawerType != null ? instance.GetComponent(drawerType) : null;
         internal static ZNetView View(Component component) => IsDrawer(component) ? component.GetComponent<ZNetView>() : null;
 
         internal static void Install()
@@ -78,28 +78,28 @@ namespace CraftFrom
             if (!Chainloader.PluginInfos.TryGetValue("kg.ItemDrawers", out var plugin)) return;
             try
             {
-                type = plugin.Instance.GetType().Assembly.GetType("kg_ItemDrawers.DrawerComponent", true);
-                all = AccessTools.Field(type, "AllDrawers") ?? throw new MissingFieldException("AllDrawers");
-                itemValid = AccessTools.Property(type, "ItemValid") ?? throw new MissingMemberException("ItemValid");
+                drawerType = plugin.Instance.GetType().Assembly.GetType("kg_ItemDrawers.DrawerComponent", true);
+                allDrawers = AccessTools.Field(drawerType, "AllDrawers") ?? throw new MissingFieldException("AllDrawers");
+                itemValid = AccessTools.Property(drawerType, "ItemValid") ?? throw new MissingMemberException("ItemValid");
                 patches = new Harmony("zenritor.CraftFrom.Drawers");
                 // These drawer RPCs run only on the owner and only while no transaction is
                 // pending.
                 foreach (string name in new[] { "RPC_ForceRemove", "RPC_WithdrawItem_Request", "RPC_ApplyOptions", "Repeat" })
-                    patches.Patch(AccessTools.DeclaredMethod(type, name) ?? throw new MissingMethodException(type.FullName, name),
+                    patches.Patch(AccessTools.DeclaredMethod(drawerType, name) ?? throw new MissingMethodException(drawerType.FullName, name),
                         prefix: new HarmonyMethod(typeof(DrawerStorage), nameof(MayWrite)) { priority = Priority.First });
-                patches.Patch(CarriedContainers.Required(type, "RPC_AddItem", typeof(long), typeof(string), typeof(int), typeof(int)),
+                patches.Patch(CarriedContainers.Required(drawerType, "RPC_AddItem", typeof(long), typeof(string), typeof(int), typeof(int)),
                     prefix: new HarmonyMethod(typeof(DrawerStorage), nameof(Deposit)) { priority = Priority.First });
                 foreach (string name in new[] { "Interact", "UseItem" })
-                    patches.Patch(AccessTools.DeclaredMethod(type, name), new HarmonyMethod(typeof(DrawerStorage), nameof(Interact)) { priority = Priority.First });
+                    patches.Patch(AccessTools.DeclaredMethod(drawerType, name), new HarmonyMethod(typeof(DrawerStorage), nameof(Interact)) { priority = Priority.First });
                 patches.Patch(CarriedContainers.Required(typeof(ZNetView), "HandleRoutedRPC", typeof(ZRoutedRpc.RoutedRPCData)),
                     new HarmonyMethod(typeof(DrawerStorage), nameof(Envelope)), finalizer: new HarmonyMethod(typeof(DrawerStorage), nameof(EndEnvelope)));
-                patches.Patch(AccessTools.DeclaredMethod(type, "OnDestroy"), prefix: new HarmonyMethod(typeof(DrawerStorage), nameof(Destroyed)));
+                patches.Patch(AccessTools.DeclaredMethod(drawerType, "OnDestroy"), prefix: new HarmonyMethod(typeof(DrawerStorage), nameof(Destroyed)));
             }
             catch (Exception exception)
             {
-                // Any setup failure removes every patch and clears type, so the other methods
+                // Any setup failure removes every patch and clears drawerType, so the other methods
                 // report no drawers.
-                patches?.UnpatchSelf(); type = null; Plugin.Log.LogWarning("ItemDrawers integration is unavailable. " + exception.GetBaseException().Message);
+                patches?.UnpatchSelf(); drawerType = null; Plugin.Log.LogWarning("ItemDrawers integration is unavailable. " + exception.GetBaseException().Message);
             }
         }
         /// <summary>
@@ -150,7 +150,7 @@ namespace CraftFrom
         {
             ZNetView view = View(component);
             // The squared distance is compared with range squared, so range 5 allows up to 25.
-            if (component is Behaviour feature && feature.isActiveAndEnabled && view && view.IsValid() && actor != 0 &&
+            if (component is Behaviour behaviour && behaviour.isActiveAndEnabled && view && view.IsValid() && actor != 0 &&
                 range > 0 && view.GetZDO().GetLong(ZDOVars.s_creator) != 0 && (component.transform.position - position).sqrMagnitude <= range * range)
                 return ChestCatalog.HasWardAccess(component.transform.position, actor, component, true);
             return false;
@@ -170,9 +170,9 @@ namespace CraftFrom
         }
         internal static IReadOnlyList<ExtraInventory> RefreshNearby(Player player, bool collectSources)
         {
-            if (type == null || !player) return Array.Empty<ExtraInventory>();
+            if (drawerType == null || !player) return Array.Empty<ExtraInventory>();
             List<ExtraInventory> sources = null;
-            foreach (Component component in (IEnumerable)all.GetValue(null))
+            foreach (Component component in (IEnumerable)allDrawers.GetValue(null))
                 if (CanUse(component, player.transform.position, player.GetPlayerID(), ChestCatalog.Range) && ChestAuthority.CanQuery(component) && Refresh(component) && collectSources)
                     (sources ??= new List<ExtraInventory>()).Add(Sources[component]);
             return sources ?? (IReadOnlyList<ExtraInventory>)Array.Empty<ExtraInventory>();

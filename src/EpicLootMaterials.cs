@@ -18,7 +18,7 @@ namespace CraftFrom
         private static Type panelBase;
         private static FieldInfo stash, available, uiRoot, providers;
         private static PropertyInfo uiInstance, sourceTable;
-        private static MethodInfo stashItems, selected, cancel, magicGet, magicLoad,
+        private static MethodInfo stashItems, getSelectedItems, cancel, magicGet, magicLoad,
             getItem, getElement, getListElement;
         private static FieldInfo listContainer;
         private static readonly HashSet<string> Panels = new HashSet<string>(StringComparer.Ordinal)
@@ -43,14 +43,14 @@ namespace CraftFrom
             {
                 var assembly = info.Instance.GetType().Assembly;
                 Type Type(string name) => assembly.GetType(name, true);
-                var magic = Type("EpicLoot_UnityLib.InventoryManagement");
+                var inventoryManagement = Type("EpicLoot_UnityLib.InventoryManagement");
                 providers = AccessTools.Field(Type("EpicLoot.API"), "AnyInventoryProviders")
                     ?? throw new MissingMemberException("AnyInventoryProviders");
-                stash = AccessTools.Field(magic, "ActiveStash");
+                stash = AccessTools.Field(inventoryManagement, "ActiveStash");
                 stashItems = CarriedContainers.Required(stash.FieldType, "GetSnapshotItems");
                 panelBase = Type("EpicLoot_UnityLib.EnchantingTableUIPanelBase");
                 available = AccessTools.Field(panelBase, "AvailableItems");
-                selected = available.FieldType.GetMethod("GetSelectedItems")
+                getSelectedItems = available.FieldType.GetMethod("GetSelectedItems")
                     .MakeGenericMethod(typeof(object));
                 getElement = CarriedContainers.Required(available.FieldType, "GetElement", typeof(int));
                 listContainer = AccessTools.Field(available.FieldType, "ListContainer");
@@ -71,15 +71,15 @@ namespace CraftFrom
                 magicLoad = CarriedContainers.Required(magicGet.ReturnType, "Load");
 
                 patches = new Harmony("zenritor.CraftFrom.EpicLoot");
-                Patch(CarriedContainers.Required(magic, "CountItem", typeof(string)),
+                Patch(CarriedContainers.Required(inventoryManagement, "CountItem", typeof(string)),
                     null, nameof(CountName));
-                Patch(CarriedContainers.Required(magic, "CountProviderItem", typeof(ItemDrop.ItemData)),
+                Patch(CarriedContainers.Required(inventoryManagement, "CountProviderItem", typeof(ItemDrop.ItemData)),
                     null, nameof(CountItem));
-                Patch(CarriedContainers.Required(magic, "RemoveItem", typeof(string), typeof(int)),
+                Patch(CarriedContainers.Required(inventoryManagement, "RemoveItem", typeof(string), typeof(int)),
                     nameof(Remove));
-                Patch(CarriedContainers.Required(magic, "RemoveExactItem", typeof(ItemDrop.ItemData), typeof(int)),
+                Patch(CarriedContainers.Required(inventoryManagement, "RemoveExactItem", typeof(ItemDrop.ItemData), typeof(int)),
                     nameof(RemoveExact));
-                Patch(CarriedContainers.Required(magic, "GiveItem", typeof(ItemDrop.ItemData), typeof(bool)),
+                Patch(CarriedContainers.Required(inventoryManagement, "GiveItem", typeof(ItemDrop.ItemData), typeof(bool)),
                     nameof(Give));
                 foreach (var name in Panels)
                 {
@@ -126,14 +126,14 @@ namespace CraftFrom
         {
             // Rows for the same material are summed by name. Inactive rows are hidden and skipped.
             var totals = new Dictionary<string, int>(StringComparer.Ordinal);
-            object available = Costs[panel.GetType()].GetValue(panel);
-            var container = (Transform)listContainer.GetValue(available);
+            object costList = Costs[panel.GetType()].GetValue(panel);
+            var container = (Transform)listContainer.GetValue(costList);
             for (int i = 0; i < container.childCount; i++)
             {
                 if (!container.GetChild(i).gameObject.activeSelf) continue;
-                object element = getElement.Invoke(available, new object[] { i });
-                object value = getListElement.Invoke(element, null);
-                var item = (ItemDrop.ItemData)getItem.Invoke(value, null);
+                object element = getElement.Invoke(costList, new object[] { i });
+                object listElement = getListElement.Invoke(element, null);
+                var item = (ItemDrop.ItemData)getItem.Invoke(listElement, null);
                 if (item == null || item.m_stack <= 0) continue;
                 totals.TryGetValue(item.m_shared.m_name, out int current);
                 // checked makes an overflowing total throw instead of wrapping.
@@ -167,8 +167,8 @@ namespace CraftFrom
             // Sharing stays off while other inventory providers are registered or the stash holds
             // items, so stock is not offered through two paths at once.
             if ((bool)providers.GetValue(null)) return false;
-            var active = stash.GetValue(null);
-            if (active != null && ((IEnumerable)stashItems.Invoke(active, null)).Cast<ItemDrop.ItemData>()
+            var activeStash = stash.GetValue(null);
+            if (activeStash != null && ((IEnumerable)stashItems.Invoke(activeStash, null)).Cast<ItemDrop.ItemData>()
                 .Any(i => i != null && i.m_stack > 0))
                 return false;
             return true;
@@ -197,7 +197,7 @@ namespace CraftFrom
         {
             object available = AvailableItems(panel);
             if (available == null) return false;
-            foreach (Tuple<object, int> value in (IEnumerable)selected.Invoke(available, null))
+            foreach (Tuple<object, int> value in (IEnumerable)getSelectedItems.Invoke(available, null))
             {
                 // Only inventory item elements are checked. An equipped selected item sends the
                 // action down the native path.
@@ -522,7 +522,7 @@ namespace CraftFrom
                 {
                     var available = panel.GetType().GetField(name)?.GetValue(panel);
                     if (available == null) continue;
-                    foreach (Tuple<object, int> value in (IEnumerable)EpicLootMaterials.selected.Invoke(available, null))
+                    foreach (Tuple<object, int> value in (IEnumerable)getSelectedItems.Invoke(available, null))
                     {
                         Values.Add(value.Item1); Values.Add(value.Item2);
                         var item = value.Item1.GetType().GetMethod("GetItem")?.Invoke(value.Item1, null)

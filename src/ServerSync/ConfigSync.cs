@@ -36,8 +36,7 @@ internal class SyncedConfigEntry<T>(ConfigEntry<T> sourceConfig) : OwnConfigEntr
     {
         // A non-null LocalBaseValue means another value is live, so the local one is stored aside
         // instead of overwriting it.
-        bool shouldSetBackingField = LocalBaseValue == null;
-        if (shouldSetBackingField)
+        if (LocalBaseValue == null)
             Value = value;
         else
             LocalBaseValue = value;
@@ -63,8 +62,7 @@ internal sealed class CustomSyncedValue<T> : CustomSyncedValueBase
     public void AssignLocalValue(T value)
     {
         // Only the owning side writes the shared value; otherwise only the local base changes.
-        bool shouldSetBackingValue = localIsOwner;
-        if (shouldSetBackingValue)
+        if (localIsOwner)
             Value = value;
         else
             LocalBaseValue = value;
